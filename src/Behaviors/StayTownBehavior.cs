@@ -1,0 +1,427 @@
+using System;
+using System.Linq;
+using HarmonyLib;
+using PartyAIOverhaulCommands;
+using PartyAiOverhaulAndCommands;
+using System.Windows.Forms;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.Conversation;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Settlements.Locations;
+using TaleWorlds.Core;
+using TaleWorlds.Library;
+using TaleWorlds.Localization;
+
+namespace PartyAiOverhaulAndCommands.Behaviors
+{
+    public class PAO_StayTownBehavior : CampaignBehaviorBase
+    {
+        public static PAO_StayTownBehavior Instance { get; private set; }
+
+        public static PAO_StayTownBehavior Init()
+        {
+            Instance = new PAO_StayTownBehavior();
+            return Instance;
+        }
+
+        public override void RegisterEvents()
+        {
+            CampaignEvents.AiHourlyTickEvent.AddNonSerializedListener(this, AiHourlyTick);
+        }
+
+        public override void SyncData(IDataStore dataStore)
+        {
+            if (dataStore.IsLoading)
+            {
+
+            }
+        }
+
+        private void GameEarlyLoaded(CampaignGameStarter starter)
+        {
+
+        }
+
+        #region Under XO War
+        private DialogFlow CancelOrderNotice()
+        {
+            return DialogFlow.CreateDialogFlow("start", 100)
+                .NpcLine(new TextObject("space", null), null, null)
+                .Condition(CancelOrderCondition)
+                .GotoDialogState("npc_staytown_take");
+        }
+
+        public bool CancelOrderCondition()
+        {
+            if (Hero.OneToOneConversationHero != null)
+            {
+                if (Hero.OneToOneConversationHero.Clan != null)
+                {
+                    if (Hero.OneToOneConversationHero.Clan == Hero.MainHero.Clan)
+                    {
+                        if (Hero.OneToOneConversationHero.PartyBelongedTo != null)
+                        {
+                            if (Hero.OneToOneConversationHero.PartyBelongedTo.LeaderHero != null)
+                            {
+                                if (Hero.OneToOneConversationHero.PartyBelongedTo.LeaderHero == Hero.OneToOneConversationHero)
+                                {
+                                    var getOrder = Hero.OneToOneConversationHero.getOrder();
+                                    if (getOrder != null)
+                                    {
+                                        if (getOrder.Action == "StayTown")
+                                        {
+                                            if (FactionManager.IsAtWarAgainstFaction(Hero.OneToOneConversationHero.MapFaction, getOrder.TargetSettlement.MapFaction))
+                                            {
+                                                return true;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        public void CancelOrderConsequence()
+        {
+            var getOrder = Hero.OneToOneConversationHero.getOrder();
+            if (getOrder != null)
+            {
+                if (getOrder.Action == "StayTown")
+                {
+                    PartyAiOverhaulCommands.MyTextVariableExtension.PAO_RefreshAllVariable(getOrder);
+                    getOrder.OwnerHero.cancelOrder();
+                    getOrder.OwnerHero.RemoveCancelOrder();
+                }
+            }
+        }
+        #endregion
+
+        private void AiHourlyTick(MobileParty mobileParty, PartyThinkParams p)
+        {
+            if (mobileParty != null)
+            {
+                if (!mobileParty.IsCaravan && !mobileParty.IsVillager)
+                {
+                    if (mobileParty.LeaderHero != null)
+                    {
+                        if (mobileParty.Army == null)
+                        {
+                            if (mobileParty.LeaderHero.Clan == Clan.PlayerClan)
+                            {
+                                var getOrder = mobileParty.LeaderHero.getOrder();
+                                if (getOrder != null && getOrder.Action == "StayTown")
+                                {
+                                    if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction))
+                                    {
+                                        ConversationCharacterData playerconv = new ConversationCharacterData(CharacterObject.PlayerCharacter, PartyBase.MainParty, false, false, false, false, false, false);
+                                        ConversationCharacterData heroconv = new ConversationCharacterData(mobileParty.LeaderHero.CharacterObject, mobileParty.Party, true, true, false, false, false, false);
+                                        Campaign.Current.ConversationManager.OpenMapConversation(playerconv, heroconv);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private Settlement CheckRaidSiegeTown(MobileParty mobileParty)
+        {
+            var settlements = Campaign.Current.Settlements;
+            Settlement target = null;
+            float num = 999999;
+
+            foreach (var settlement in settlements)
+            {
+                if (FactionManager.IsAlliedWithFaction(mobileParty.MapFaction, settlement.MapFaction))
+                {
+                    float dist = Campaign.Current.Models.MapDistanceModel.GetDistance(mobileParty, settlement);
+                    if (dist < Campaign.AverageDistanceBetweenTwoFortifications)
+                    {
+                        if (settlement.IsUnderRaid || settlement.IsUnderSiege)
+                        {
+                            if (dist < num)
+                            {
+                                num = dist;
+                                target = settlement;
+                            }
+                        }
+                    }
+                }
+            }
+
+            return target;
+        }
+
+        public class PAO_StayTown_CampaignEventDispatcherAiHourlyTickPatch
+        {
+            public static void ManualPatch(Harmony harmony)
+            {
+                Type declaringType = typeof(PAO_StayTown_CampaignEventDispatcherAiHourlyTickPatch);
+                Type baseType = typeof(CampaignEventDispatcher);
+                string patchMethodName = "AiHourlyTick";
+
+                HarmonyManualExtension.HarmonyManualPatch(declaringType, harmony, baseType, patchMethodName);
+            }
+
+            public static void UnManualPatch(Harmony harmony)
+            {
+                Type declaringType = typeof(PAO_StayTown_CampaignEventDispatcherAiHourlyTickPatch);
+                Type baseType = typeof(CampaignEventDispatcher);
+                string patchMethodName = "AiHourlyTick";
+
+                HarmonyManualExtension.UnHarmonyManualPatch(declaringType, harmony, baseType, patchMethodName);
+            }
+
+            private static void Postfix(MobileParty party, PartyThinkParams partyThinkParams)
+            {
+                if (party is not null && partyThinkParams is not null && party.ActualClan == Clan.PlayerClan && party.Army == null && party.LeaderHero is not null) // 군대 안 들어간 애들, 영웅이 있는 애들만
+                {
+                    var getOrder = party.LeaderHero.getOrder();
+                    if (getOrder is not null)
+                    {
+                        if (getOrder.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
+                        {
+                            if (CheckKingdomWar())  // 어느 왕국과든 전쟁 상태인가?
+                            {
+                                if (getOrder.Behavior != AiBehavior.EscortParty)
+                                {
+                                    if (partyThinkParams.AIBehaviorScores.Where(x => x.Item1.AiBehavior == AiBehavior.EngageParty && x.Item2 >= 1f).Count() <= 0) // 교전 명령이 없다면
+                                    {
+                                        if (party.HasLimitedWage() == false && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 ||
+                                            party.HasLimitedWage() == true && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 && party.TotalWage <= party.PaymentLimit * 0.5)
+                                        {
+                                            if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString())) // 부대가 마을에 위치하지 않고, 도착지가 지정마을이 아닌경우에 이동하라.
+                                            {
+                                                partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                                return;
+                                            }
+                                            else if (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())
+                                            {
+                                                PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(getOrder);
+                                                return;
+                                            }
+                                        }
+                                    }
+                                }
+                                else // 만약 약탈된 경우라면 복원시키러 가도록 만든다.
+                                {
+                                    if (CheckEnemyTargetStayTown(party, getOrder.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
+                                    {
+                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetStayTown(getOrder);
+                                        if (getOrder.TargetSettlement.IsUnderRaid || getOrder.TargetSettlement.IsUnderSiege)
+                                        {
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
+
+                                            return;
+                                        }
+                                        else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString()))
+                                        {
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                            return;
+                                        }
+                                    }
+                                }
+                            }
+                            else // 킹덤 전쟁 상태가 아닌경우, 그냥 태업해놓기.
+                            {
+                                if (getOrder.Behavior == AiBehavior.EscortParty) // 영지 지키는 상태
+                                {
+                                    if (CheckEnemyTargetStayTown(party, getOrder.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
+                                    {
+                                        if ((party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())) // 부대가 마을에 위치한 경우, 아직 현 위치에 강제로 머물라.
+                                        {
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                            return;
+                                        }
+                                        else
+                                        {
+                                            if (party.HasLimitedWage() == false && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 ||
+                                                party.HasLimitedWage() == true && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 && party.TotalWage <= party.PaymentLimit * 0.5)
+                                            {
+                                                if (getOrder.TargetSettlement.IsUnderRaid || getOrder.TargetSettlement.IsUnderSiege)
+                                                {
+                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
+                                                    return;
+                                                }
+                                                else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString()))
+                                                {
+                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                                }
+                                            }
+                                        }
+                                    }
+                                    else // 만약 약탈이 끝난 경우라면 주둔군으로 순찰을 보냄
+                                    {
+                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(getOrder);
+                                        return;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            private static void Finalizer(Exception __exception)
+            {
+                if (__exception is not null)
+                {
+                    MessageBox.Show(Utils.FlattenException(__exception));
+                }
+            }
+
+            private static bool CheckKingdomWar()
+            {
+                int warCount = 0;
+                foreach (var kingdom in Kingdom.All)
+                {
+                    if (FactionManager.IsAtWarAgainstFaction(Clan.PlayerClan.MapFaction, kingdom))
+                    {
+                        warCount++;
+                    }
+                }
+                return warCount > 0;
+            }
+
+            private static bool CheckEnemyTargetStayTown(MobileParty myParty, Settlement settlement)
+            {
+                bool bool223 = false;
+                foreach (var mobileparty in MobileParty.All)
+                {
+                    if (mobileparty != null)
+                    {
+                        if (myParty.MapFaction != null)
+                        {
+                            if (mobileparty.MapFaction != null)
+                            {
+                                if (mobileparty.IsLordParty)
+                                {
+                                    if (FactionManager.IsAtWarAgainstFaction(myParty.MapFaction, mobileparty.MapFaction))
+                                    {
+                                        if ((mobileparty.TargetSettlement != null && mobileparty.TargetSettlement == settlement) || (mobileparty.ShortTermTargetSettlement != null && mobileparty.ShortTermTargetSettlement == settlement) || (mobileparty.ShortTermTargetParty != null && mobileparty.ShortTermTargetParty.Party != null && mobileparty.ShortTermTargetParty.Party == settlement.Party))
+                                        {
+                                            bool223 = true;
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                return bool223;
+            }
+        }
+
+        [HarmonyPatch(typeof(MobilePartyAi), "GetBehaviors")]
+        class PAO_StayTown_GetBehaviorsPatch
+        {
+            private static void Postfix(MobilePartyAi __instance, ref AiBehavior bestAiBehavior, ref PartyBase behaviorParty, ref Vec2 bestTargetPoint)
+            {
+                MobileParty mobileParty = null;
+                if (__instance != null)
+                    mobileParty = Traverse.Create(__instance).Field("_mobileParty").GetValue<MobileParty>();
+                if (mobileParty is not null)
+                {
+                    if (!mobileParty.IsCaravan && !mobileParty.IsVillager)
+                    {
+                        if (mobileParty.LeaderHero is not null)
+                        {
+                            if (mobileParty.Army == null)
+                            {
+                                if (mobileParty.LeaderHero.Clan == Clan.PlayerClan)
+                                {
+                                    var getOrder = mobileParty.LeaderHero.getOrder();
+                                    if (getOrder != null && getOrder.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
+                                    {
+                                        if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction) == false)
+                                        {
+                                            if (mobileParty.CurrentSettlement is not null && mobileParty.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())
+                                            {
+                                                if (getOrder.Behavior != AiBehavior.EscortParty)
+                                                {
+                                                    if (CheckFood(mobileParty) == false)
+                                                    {
+                                                        bestAiBehavior = AiBehavior.GoToSettlement;
+                                                        behaviorParty = mobileParty.CurrentSettlement.Party;
+                                                        bestTargetPoint = mobileParty.CurrentSettlement.Position2D;
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            private static void Finalizer(Exception __exception)
+            {
+                if (__exception is not null)
+                {
+                    MessageBox.Show(Utils.FlattenException(__exception));
+                }
+            }
+
+            private static bool CheckFood(MobileParty mobileParty)
+            {
+                bool bool223 = false;
+                MobileParty targetMobileparty = mobileParty;
+                if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(targetMobileparty) < 3)
+                {
+                    TryBuyingFood172(targetMobileparty, targetMobileparty.CurrentSettlement);
+                    if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(targetMobileparty) < 3)
+                    {
+                        bool223 = true;
+                    }
+                }
+
+                return bool223;
+            }
+
+            private static void TryBuyingFood172(MobileParty mobileParty, Settlement settlement)
+            {
+                int totalFoodAtInventory = mobileParty.TotalFoodAtInventory;
+                float b = mobileParty.FoodChange;
+                float num = MathF.Max(0.1f, -b);
+                int num2 = MBRandom.RoundRandomized((PartyAIOverhaulCommands.Config.Value.MinimumDaysFoodToLastWhileBuyingFood) * ((mobileParty.Army != null) ? 1.5f : 1f) * (0.1f + num)) - totalFoodAtInventory;
+                num2 = (int)MathF.Clamp(num2, 0, settlement.ItemRoster.TotalFood);
+                if (mobileParty.Army != null)
+                {
+                    num2 = (int)((double)num2 * Math.Max(0.2199999988079071, 1.0 - Math.Pow((double)(mobileParty.Army.LeaderPartyAndAttachedPartiesCount * 0.11f), 2.0)));
+                }
+                for (int i = 0; i < num2; i++)
+                {
+                    ItemRosterElement itemRosterElement;
+                    float num3;
+
+                    Campaign.Current.Models.PartyFoodBuyingModel.FindItemToBuy(mobileParty, settlement, out itemRosterElement, out num3);
+
+                    if (itemRosterElement.EquipmentElement.Item == null)
+                    {
+                        break;
+                    }
+                    if (num3 <= mobileParty.LeaderHero.Gold)
+                    {
+                        SellItemsAction.Apply(settlement.Party, mobileParty.Party, itemRosterElement, 1, null);
+                    }
+                    if (itemRosterElement.EquipmentElement.Item.HasHorseComponent && itemRosterElement.EquipmentElement.Item.HorseComponent.IsLiveStock)
+                    {
+                        i += itemRosterElement.EquipmentElement.Item.HorseComponent.MeatCount - 1;
+                    }
+                }
+            }
+        }
+    }
+}

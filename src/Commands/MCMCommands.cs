@@ -1,0 +1,132 @@
+using System;
+using HarmonyLib;
+using PartyAIOverhaulCommands;
+using PartyAiOverhaulAndCommands;
+using System.Windows.Forms;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.ViewModelCollection.ArmyManagement;
+using TaleWorlds.Core;
+using TaleWorlds.Engine.GauntletUI;
+using TaleWorlds.Library;
+
+namespace PartyAiOverhaulAndCommands.Behaviors
+{
+    public class PAO_TelepathyBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents()
+        {
+        }
+
+        public override void SyncData(IDataStore dataStore)
+        {
+            if (dataStore.IsLoading)
+            {
+
+            }
+        }
+
+        [HarmonyPatch(typeof(UIConfig), "DoNotUseGeneratedPrefabs", MethodType.Getter)]
+        class PAO_UIConfig_DoNotUseGeneratedPrefabsPatch
+        {
+            private static void Postfix()
+            {
+                if (UIConfig.DoNotUseGeneratedPrefabs == false)
+                    UIConfig.DoNotUseGeneratedPrefabs = true;
+            }
+
+            private static void Finalizer(Exception __exception)
+            {
+                if (__exception is not null)
+                {
+                    MessageBox.Show(Utils.FlattenException(__exception));
+                }
+            }
+        }
+
+        [HarmonyPatch(typeof(TaleWorlds.Library.ViewModel), "ExecuteCommand")]
+        class PAO_ArmyManagementItemVM_ExecuteCommandPatch
+        {
+            private static ArmyManagementVM GetArmyManagementVM()
+            {
+                ArmyManagementVM armyManagementVM = null;
+                var topscreen = TaleWorlds.ScreenSystem.ScreenManager.TopScreen;
+
+                if(topscreen.GetType() == typeof(SandBox.View.Map.MapScreen))
+                {
+                    var mapScreen = topscreen as SandBox.View.Map.MapScreen;
+                    if(mapScreen.IsInArmyManagement == true)
+                    {
+                        var gauntlLMapView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapOverlayView>();
+                        if(gauntlLMapView != null)
+                        {
+                            armyManagementVM = Traverse.Create(gauntlLMapView).Field("_armyManagementDatasource").GetValue<ArmyManagementVM>();
+                        }
+                        else
+                        {
+                            var gauntlLMapBarView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapBarView>();
+                            if(gauntlLMapBarView != null)
+                            {
+                                var gauntlLMapBarGlobalLayer = Traverse.Create(gauntlLMapBarView).Field("_gauntletMapBarGlobalLayer").GetValue<SandBox.GauntletUI.Map.GauntletMapBarGlobalLayer>();
+                                if(gauntlLMapBarGlobalLayer != null)
+                                {
+                                    armyManagementVM = Traverse.Create(gauntlLMapBarGlobalLayer).Field("_armyManagementVM").GetValue<ArmyManagementVM>();
+                                }
+                            }
+                        }
+                    }
+                }
+
+                return armyManagementVM;
+            }
+
+
+            private static void Postfix(TaleWorlds.Library.ViewModel __instance, string commandName, object[] parameters)
+            {
+                if(__instance.GetType() == typeof(ArmyManagementItemVM))
+                {
+                    var armymanagement_VM_FromTrueSight = __instance as ArmyManagementItemVM;
+                    if(commandName == "ExecuteRightClick")
+                    {
+                        var targetParty = armymanagement_VM_FromTrueSight.Party;
+                        if (targetParty != null && targetParty.LeaderHero != null)
+                        {
+                            var army_VM = GetArmyManagementVM();
+                            if (army_VM != null)
+                            {
+                                if (TaleWorlds.CampaignSystem.Encounters.PlayerEncounter.Current != null || TaleWorlds.CampaignSystem.Settlements.Locations.LocationComplex.Current != null || TaleWorlds.CampaignSystem.Campaign.Current.CurrentMenuContext != null)
+                                {
+                                    TaleWorlds.CampaignSystem.Conversation.CampaignMapConversation.OpenConversation(new TaleWorlds.CampaignSystem.Conversation.ConversationCharacterData(CharacterObject.PlayerCharacter, null, false, false, false, true), new TaleWorlds.CampaignSystem.Conversation.ConversationCharacterData(targetParty.LeaderHero.CharacterObject, null, false, false, false, true));
+                                }
+                                else if (targetParty.MapEvent == null)
+                                {
+                                    TaleWorlds.CampaignSystem.EncounterManager.StartPartyEncounter(PartyBase.MainParty, targetParty.Party);
+                                }
+                                else
+                                {
+                                    if (targetParty.LeaderHero.Name != null)
+                                    {
+                                        InformationManager.ShowInquiry(new InquiryData("Hero is busy", "It appears that " + targetParty.LeaderHero.Name.ToString() + " is too busy to respond.", true, false, "OK", "", null, null));
+                                    }
+                                    else
+                                    {
+                                        InformationManager.ShowInquiry(new InquiryData("Hero is busy", "This hero seems to be too busy to respond.", true, false, "OK", "", null, null));
+                                    }
+                                }
+                                army_VM.ExecuteCancel();
+                            }
+                        }
+                    }
+                }
+            }
+
+            private static void Finalizer(Exception __exception)
+            {
+                if (__exception is not null)
+                {
+                    MessageBox.Show(Utils.FlattenException(__exception));
+                }
+            }
+        }
+    }
+}
