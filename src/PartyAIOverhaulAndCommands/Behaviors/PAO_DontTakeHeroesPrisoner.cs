@@ -8,7 +8,6 @@ using HarmonyLib;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.Core;
 using TaleWorlds.Localization;
-using TaleWorlds.CampaignSystem.CharacterDevelopment;
 
 namespace PartyAiOverhaulAndCommands.Behaviors
 {

@@ -8,27 +8,19 @@ using System.Windows.Forms;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Encounters;
-using TaleWorlds.CampaignSystem.LogEntries;
 using TaleWorlds.CampaignSystem.Roster;
 using Helpers;
 using TaleWorlds.Core;
-using static PartyAIOverhaulCommands.Hotkey;
-using PartyAIOverhaulCommands.HotkeyCommand;
-using TaleWorlds.ModuleManager;
-using PartyAIOverhaulCommands.Patches;
 using TaleWorlds.CampaignSystem.ViewModelCollection;
 using TaleWorlds.Localization;
 using TaleWorlds.Library;
-using TaleWorlds.CampaignSystem.ViewModelCollection.GameMenu.Recruitment;
 using System.Reflection.Emit;
 using TaleWorlds.CampaignSystem.ViewModelCollection.GameMenu.Overlay;
 using TaleWorlds.CampaignSystem.ViewModelCollection.Map.MapBar;
-using TaleWorlds.CampaignSystem.CharacterCreationContent;
 using TaleWorlds.Engine.GauntletUI;
 using SandBox.View.Map;
 using static PartyAIOverhaulCommands.Utils;
 using static PartyAIOverhaulCommands.HeroExtension;
-using PartyAIOverhaulCommands.CampaignBehaviors;
 using TaleWorlds.CampaignSystem.ViewModelCollection.ArmyManagement;
 
 namespace PartyAiOverhaulAndCommands.Behaviors
