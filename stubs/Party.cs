@@ -356,7 +356,7 @@ namespace TaleWorlds.CampaignSystem.Party
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ChangePartyLeader(Hero newLeader) => Leader = newLeader;
+        public virtual void ChangePartyLeader(Hero newLeader) => Leader = newLeader;
     }
 
     public class WarPartyComponent : PartyComponent
@@ -385,6 +385,9 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
         public LordPartyComponent(Hero owner, Hero leader) : base(owner, leader)
         {
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void ChangePartyLeader(Hero newLeader) => base.ChangePartyLeader(newLeader);
 
         /// <summary>A lord's party at a position (inside the spawn settlement when given), led by its leader.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
