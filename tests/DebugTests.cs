@@ -58,7 +58,7 @@ namespace PartyAIOverhaulCommands.Tests
             FileLog.LogWriter = new StreamWriter(log);
             try
             {
-                Assert.IsType<ArgumentException>(Record.Exception(() => PAO_DetectNoLeaderHeroParty.Init()));
+                Assert.Contains("FieldInfo::SetValue", Assert.IsType<ArgumentException>(Record.Exception(() => PAO_DetectNoLeaderHeroParty.Init())).Message);
                 party.RemovePartyLeader();
                 CampaignEvents.DailyTickEvent.Invoke();
                 string text = System.Text.Encoding.UTF8.GetString(log.ToArray());
