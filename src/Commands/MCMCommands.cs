@@ -29,10 +29,10 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         [HarmonyPatch(typeof(UIConfig), "DoNotUseGeneratedPrefabs", MethodType.Getter)]
         class PAO_UIConfig_DoNotUseGeneratedPrefabsPatch
         {
-            private static void Postfix()
+            private static void Postfix(ref bool __result)
             {
-                if (UIConfig.DoNotUseGeneratedPrefabs == false)
-                    UIConfig.DoNotUseGeneratedPrefabs = true;
+                if (__result == false)
+                    UIConfig.DoNotUseGeneratedPrefabs = __result = true;
             }
 
             private static void Finalizer(Exception __exception)
