@@ -3,6 +3,7 @@ using PartyAiOverhaulAndCommands.Behaviors;
 using SandBox.View.Map;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.CampaignSystem.GameState;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Party;
@@ -11,6 +12,7 @@ using TaleWorlds.CampaignSystem.ViewModelCollection.ArmyManagement;
 using TaleWorlds.CampaignSystem.ViewModelCollection.GameMenu.Overlay;
 using TaleWorlds.CampaignSystem.ViewModelCollection.Map.MapBar;
 using TaleWorlds.Engine.GauntletUI;
+using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.ScreenSystem;
 using Xunit;
@@ -69,8 +71,125 @@ namespace PartyAIOverhaulCommands.Tests
             new ArmyManagementItemVM(party).ExecuteCommand("ExecuteRightClick", null);
 
             Assert.Same(party.Party, PlayerEncounter.Current.EncounteredParty);
+            PlayerEncounter.Current = null;
             Assert.False(screen.IsInArmyManagement);
             Assert.True(UIConfig.DoNotUseGeneratedPrefabs);
+        }
+
+        [Fact]
+        public void J9_ObjectiveFinishedOrPeaceReformsNothing()
+        {
+            Army().DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.ObjectiveFinished);
+            _w.Campaign.RunHours(1);
+            Assert.Null(_w.MainParty.Army);
+            Assert.Null(_a.Army);
+            Assert.False(Reassembled());
+
+            _w = new TestWorld();
+            Army(war: false).DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.CohesionDepleted);
+            _w.Campaign.RunHours(1);
+            Assert.Null(_w.MainParty.Army);
+            Assert.False(Reassembled());
+        }
+
+        [Fact]
+        public void J9_PartiesRemovedInArmyScreenOrMenuOverlayAreStruckOff()
+        {
+            Army army = Army();
+            MobileParty c = _w.Party(_w.Lord("Cuthred"), new Vec2(3, 0), 20);
+            var screen = new MapScreen(true);
+            ArmyManagementVM vm = screen.OpenArmyManagement();
+            PartyAIOverhaulCommands.src.Behaviours.PartyAICommandsBehavior.RegisterOrder(c.LeaderHero, new PartyOrder());
+            vm.AddToCart(c);
+            MobileParty d = _w.Party(_w.Lord("Dunstan"), new Vec2(3, 1), 20);
+            vm.AddToCart(d);
+            vm.MarkForRemoval(_a);
+            vm.ExecuteDone();
+            var overlay = new GameMenuOverlay();
+            overlay.SelectParty(_b.Party);
+            overlay.DismissSelectedFromArmy();
+            Assert.Same(army, c.Army);
+            Assert.Null(c.LeaderHero.getOrder());
+            d.Army = null;
+            _w.Campaign.RunDays(1);
+
+            army.DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.NotEnoughParty);
+            _w.Campaign.RunHours(1);
+            Assert.Same(_w.MainParty.Army, c.Army);
+            Assert.NotNull(c.Army);
+            Assert.Null(_a.Army ?? _b.Army ?? d.Army);
+        }
+
+        [Fact]
+        public void J9_MercenaryClanReformsThroughTheModsCreateArmy()
+        {
+            Army created = null;
+            _w.PlayerClan.IsUnderMercenaryService = true;
+            Army army = Army();
+            CampaignEvents.ArmyCreated.AddNonSerializedListener(this, new System.Action<Army>(x => created = x));
+            army.DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.CohesionDepleted);
+            _w.Campaign.RunHours(1);
+
+            Assert.NotNull(created);
+            Assert.Same(created, _a.Army);
+            Assert.Same(_w.Kingdom, created.Kingdom);
+            Assert.Contains(_w.MainParty, Game.Current.GameStateManager.GameStates.OfType<MapState>().Single().ArmiesCreated);
+        }
+
+        [Fact]
+        public void J9_CreatePlayerArmyAndMapBarForAKingdomlessClan()
+        {
+            _w.PlayerClan.Kingdom = null;
+            _w.Start();
+            var bar = new MapBarVM();
+            bar.UpdateCanGatherArmyAndReason();
+            Assert.True(bar.CanGatherArmy);
+            Assert.Equal("", bar.GatherArmyHint.HintText.ToString());
+
+            _w.MainHero.CreatePlayerArmy();
+            Assert.Same(_w.MainParty, _w.MainParty.Army?.LeaderParty);
+            bar.UpdateCanGatherArmyAndReason();
+            Assert.False(bar.CanGatherArmy);
+        }
+
+        [Fact]
+        public void J11_TelepathyConversationEncounterOrBusyThroughOverlayAndMapBar()
+        {
+            _w.Start();
+            Hero lord = _w.Lord("Aldric");
+            MobileParty party = _w.Party(lord, new Vec2(1, 0), 20);
+            var talks = _w.Campaign.ConversationManager.Conversations;
+            PlayerEncounter.Current = null;
+            LocationComplex.Current = null;
+            void RightClick(bool overlay)
+            {
+                var screen = new MapScreen(overlay);
+                ScreenManager.PushScreen(screen);
+                screen.OpenArmyManagement();
+                new ArmyManagementItemVM(party).ExecuteCommand("ExecuteRightClick", null);
+                Assert.False(screen.IsInArmyManagement);
+            }
+            ScreenManager.PushScreen(new MapScreen(true));
+            new ArmyManagementItemVM(party).ExecuteCommand("ExecuteRightClick", null);
+            Assert.Null(PlayerEncounter.Current);
+
+            PlayerEncounter.Start(PartyBase.MainParty, _w.Party(_w.Lord("Other"), new Vec2(5, 5), 5).Party);
+            RightClick(true);
+            PlayerEncounter.Current = null;
+            _w.Campaign.CurrentMenuContext = new MenuContext();
+            RightClick(false);
+            _w.Campaign.CurrentMenuContext = null;
+            LocationComplex.Current = new LocationComplex();
+            RightClick(true);
+            LocationComplex.Current = null;
+            Assert.Equal(3, talks.Count(t => t.Partner.Character.HeroObject == lord));
+            Assert.Null(PlayerEncounter.Current);
+
+            new MapEvent(party.Party, _w.Party(_w.Lord("Enemy", _w.EnemyClan), new Vec2(1, 1), 5).Party);
+            RightClick(false);
+            Assert.Null(PlayerEncounter.Current);
+            Assert.Contains(InformationManager.Inquiries, q => q.TitleText == "Hero is busy" && q.Text.Contains("Aldric"));
+            Assert.Equal(3, talks.Count);
         }
     }
 }

@@ -159,6 +159,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             {
                                 if (MobileParty.MainParty?.Army == null)
                                 {
+                                    MyArmyExtension.SetReJoinArmyFlg(Hero.MainHero, false); // the parties leaving first set it; only the reason and war decide
 
                                     if ((MobileParty.MainParty?.LeaderHero?.GetArmyDispersionReason() == Army.ArmyDispersionReason.CohesionDepleted) ||
                                         (MobileParty.MainParty?.LeaderHero?.GetArmyDispersionReason() == Army.ArmyDispersionReason.NotEnoughParty))
