@@ -221,7 +221,8 @@ namespace TaleWorlds.CampaignSystem
 
         public static CampaignTime HoursFromNow(float hours) => new CampaignTime(Campaign.Current.CurrentHours + hours);
 
-        public bool IsPast => _hours < Campaign.Current.CurrentHours;
+        /// <summary>The ticks of an hour run once it has begun (the game's run just after it), so a time reached is past.</summary>
+        public bool IsPast => _hours <= Campaign.Current.CurrentHours;
 
         public float ElapsedDaysUntilNow => (float)((Campaign.Current.CurrentHours - _hours) / 24);
 
