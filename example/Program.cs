@@ -69,7 +69,7 @@ namespace Example
             {
                 Console.WriteLine($"--- Day {day} ---");
                 campaign.RunDays(1);
-                Console.WriteLine($"Beren: {berenParty.DefaultBehavior} {berenParty.TargetSettlement}; Cerwyn: {cerwynParty.DefaultBehavior} {cerwynParty.TargetSettlement}, food {cerwynParty.ItemRoster.TotalFood}");
+                Console.WriteLine($"Beren: {berenParty.DefaultBehavior} {berenParty.TargetSettlement}; Cerwyn: {cerwynParty.DefaultBehavior} {cerwynParty.TargetSettlement}, in {cerwynParty.CurrentSettlement?.ToString() ?? "the field"}");
                 if (day == 2)
                 {
                     KillCharacterAction.ApplyByBattle(beren, null);

@@ -80,6 +80,9 @@ namespace TaleWorlds.CampaignSystem
             Game.GameStateManager.PushState(new MapState());
             InformationManager.Clear();
             ScreenManager.Clear();
+            Encounters.PlayerEncounter.Current = null;
+            TaleWorlds.CampaignSystem.Settlements.Locations.LocationComplex.Current = null;
+            Hero.OneToOneConversationHero = null;
             foreach (CampaignBehaviorBase behavior in new CampaignBehaviorBase[]
             {
                 new DisbandPartyCampaignBehavior(), new TeleportationCampaignBehavior(), new GarrisonTroopsCampaignBehavior(),
