@@ -12,6 +12,8 @@ namespace PartyAIOverhaulCommands.Tests
         public void LoadingPatchesTheGameAndStartingAddsTheBehaviours()
         {
             var world = new TestWorld();
+            Config.Value = null;
+            Assert.True(Config.Value.ReviveParty); // from the shipped settings file; the default is off
             Hero lord = world.Lord("Beren");
             MobileParty party = world.Party(lord, new Vec2(5, 0), 30);
             world.Start();
