@@ -397,12 +397,6 @@ namespace TaleWorlds.CampaignSystem
             Campaign.Current.Wars.Add((faction2, faction1));
         }
 
-        public static void SetNeutral(IFaction faction1, IFaction faction2)
-        {
-            Campaign.Current.Wars.Remove((faction1, faction2));
-            Campaign.Current.Wars.Remove((faction2, faction1));
-        }
-
         public static bool IsAtWarAgainstFaction(IFaction faction1, IFaction faction2) => faction1 != null && faction2 != null && Campaign.Current.Wars.Contains((faction1, faction2));
 
         public static bool IsAlliedWithFaction(IFaction faction1, IFaction faction2) => faction1 != null && faction1 == faction2;

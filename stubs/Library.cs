@@ -287,8 +287,6 @@ namespace TaleWorlds.ScreenSystem
 
         public static void PushScreen(ScreenBase screen) => Screens.Add(screen);
 
-        public static void PopScreen() => Screens.RemoveAt(Screens.Count - 1);
-
         public static void Clear() => Screens.Clear();
     }
 }
