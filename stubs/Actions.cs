@@ -227,29 +227,48 @@ namespace TaleWorlds.CampaignSystem.Conversation
             Campaign.Current.ConversationManager.OpenMapConversation(playerCharacterData, conversationPartnerData);
     }
 
+    /// <summary>A line of a conversation: said in one state (its input token), it leads to the next (its output token).</summary>
+    public class ConversationSentence
+    {
+        public delegate bool OnConditionDelegate();
+
+        public delegate void OnConsequenceDelegate();
+
+        public string InputToken;
+        public string OutputToken;
+        public TextObject Text;
+        public OnConditionDelegate OnCondition;
+        public OnConsequenceDelegate OnConsequence;
+        public int Priority;
+        public bool IsPlayer;
+
+        internal bool Holds() => OnCondition == null || OnCondition();
+    }
+
     public class DialogFlow
     {
-        public string Token { get; private set; }
+        private string _token;
+        private int _priority;
 
-        public List<(TextObject Line, Func<bool> Condition, string NextState)> Lines { get; } = new List<(TextObject, Func<bool>, string)>();
+        internal List<ConversationSentence> Lines { get; } = new List<ConversationSentence>();
 
-        public static DialogFlow CreateDialogFlow(string inputToken, int priority = 100) => new DialogFlow { Token = inputToken };
+        public static DialogFlow CreateDialogFlow(string inputToken, int priority = 100) => new DialogFlow { _token = inputToken, _priority = priority };
 
         public DialogFlow NpcLine(TextObject npcText, List<string> speakerList = null, List<string> listenerList = null)
         {
-            Lines.Add((npcText, null, null));
+            Lines.Add(new ConversationSentence { InputToken = _token, Text = npcText, Priority = _priority });
             return this;
         }
 
-        public DialogFlow Condition(Func<bool> conditionDelegate)
+        public DialogFlow Condition(ConversationSentence.OnConditionDelegate conditionDelegate)
         {
-            Lines[Lines.Count - 1] = (Lines[Lines.Count - 1].Line, conditionDelegate, null);
+            Lines.Last().OnCondition = conditionDelegate;
             return this;
         }
 
         public DialogFlow GotoDialogState(string state)
         {
-            Lines[Lines.Count - 1] = (Lines[Lines.Count - 1].Line, Lines[Lines.Count - 1].Condition, state);
+            Lines.Last().OutputToken = _token = state;
             return this;
         }
     }

@@ -172,6 +172,9 @@ namespace TaleWorlds.CampaignSystem
         }
 
         public void AddBehavior(CampaignBehaviorBase campaignBehavior) => _campaign.CampaignBehaviorManager.AddBehavior(campaignBehavior);
+
+        public ConversationSentence AddPlayerLine(string id, string inputToken, string outputToken, string text, ConversationSentence.OnConditionDelegate conditionDelegate, ConversationSentence.OnConsequenceDelegate consequenceDelegate, int priority = 100) =>
+            _campaign.ConversationManager.AddSentence(new ConversationSentence { InputToken = inputToken, OutputToken = outputToken, Text = new TextObject(text), OnCondition = conditionDelegate, OnConsequence = consequenceDelegate, Priority = priority, IsPlayer = true });
     }
 
     public abstract class CampaignBehaviorBase
@@ -473,11 +476,51 @@ namespace TaleWorlds.CampaignSystem
     {
         public List<(ConversationCharacterData Player, ConversationCharacterData Partner)> Conversations { get; } = new List<(ConversationCharacterData, ConversationCharacterData)>();
 
+        /// <summary>The player's lines offered in the open conversation's current state.</summary>
+        public List<ConversationSentence> PlayerLines { get; } = new List<ConversationSentence>();
+
+        private readonly List<ConversationSentence> _sentences = new List<ConversationSentence>();
+
+        public void AddDialogFlow(DialogFlow dialogFlow, object relatedObject = null) => _sentences.AddRange(dialogFlow.Lines);
+
+        internal ConversationSentence AddSentence(ConversationSentence sentence)
+        {
+            _sentences.Add(sentence);
+            return sentence;
+        }
+
+        /// <summary>Opens the conversation: the highest-priority "start" line whose condition holds is said, and the player's lines of its next state are offered.</summary>
         public void OpenMapConversation(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData)
         {
             Conversations.Add((playerCharacterData, conversationPartnerData));
             Hero.OneToOneConversationHero = conversationPartnerData.Character.HeroObject;
             Console.WriteLine("[conversation] with " + conversationPartnerData.Character.Name);
+            PlayerLines.Clear();
+            ConversationSentence start = _sentences.Where(s => !s.IsPlayer && s.InputToken == "start" && s.Holds()).OrderByDescending(s => s.Priority).FirstOrDefault();
+            if (start != null)
+            {
+                Console.WriteLine("[conversation] " + conversationPartnerData.Character.Name + ": " + start.Text);
+                GoToState(start.OutputToken);
+            }
+        }
+
+        /// <summary>The player's click on an offered line: its consequence runs and the conversation goes to its state.</summary>
+        public void ChoosePlayerLine(ConversationSentence line)
+        {
+            Console.WriteLine("[conversation] player: " + line.Text);
+            line.OnConsequence?.Invoke();
+            GoToState(line.OutputToken);
+        }
+
+        private void GoToState(string state)
+        {
+            PlayerLines.Clear();
+            if (state == "close_window")
+            {
+                Hero.OneToOneConversationHero = null;
+                return;
+            }
+            PlayerLines.AddRange(_sentences.Where(s => s.IsPlayer && s.InputToken == state && s.Holds()).OrderByDescending(s => s.Priority));
         }
     }
 

@@ -4,6 +4,7 @@ using PartyAiOverhaulAndCommands.Behaviors;
 using PartyAIOverhaulCommands.src.Behaviours;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.Conversation;
 using TaleWorlds.CampaignSystem.Map;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Siege;
@@ -143,16 +144,19 @@ namespace PartyAIOverhaulCommands.Tests
 
             w.Town.OwnerClan = w.EnemyClan;
             FactionManager.DeclareWar(w.Kingdom, w.EnemyKingdom);
-            w.Campaign.RunHours(1);
-            Assert.Contains(w.Campaign.ConversationManager.Conversations, c => c.Partner.Character == order.OwnerHero.CharacterObject);
-            Assert.True(behavior.CancelOrderCondition());
             Hero.OneToOneConversationHero = w.MainHero;
             Assert.False(behavior.CancelOrderCondition());
+            ConversationManager talks = w.Campaign.ConversationManager;
+            w.Campaign.RunHours(1);
+            Assert.Equal(order.OwnerHero.CharacterObject, talks.Conversations.Single().Partner.Character);
+            ConversationSentence cancel = Assert.Single(talks.PlayerLines);
+            Assert.Equal("npc_staytown_take", cancel.InputToken);
 
-            Hero.OneToOneConversationHero = order.OwnerHero;
-            behavior.CancelOrderConsequence();
+            talks.ChoosePlayerLine(cancel);
             Assert.Null(order.OwnerHero.getOrder());
             Assert.False(order.OwnerHero.CheckCancelOrder());
+            w.Campaign.RunHours(1);
+            Assert.Single(talks.Conversations);
         }
     }
 }

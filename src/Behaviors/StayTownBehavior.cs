@@ -30,6 +30,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         public override void RegisterEvents()
         {
             CampaignEvents.AiHourlyTickEvent.AddNonSerializedListener(this, AiHourlyTick);
+            CampaignEvents.OnSessionLaunchedEvent.AddNonSerializedListener(this, GameEarlyLoaded);
         }
 
         public override void SyncData(IDataStore dataStore)
@@ -42,7 +43,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
         private void GameEarlyLoaded(CampaignGameStarter starter)
         {
-
+            Campaign.Current.ConversationManager.AddDialogFlow(CancelOrderNotice());
+            starter.AddPlayerLine("pao_staytown_cancel", "npc_staytown_take", "close_window", "Then forget the order to stay there.", null, CancelOrderConsequence);
         }
 
         #region Under XO War
