@@ -496,7 +496,7 @@ namespace TaleWorlds.CampaignSystem
             Hero.OneToOneConversationHero = conversationPartnerData.Character.HeroObject;
             Console.WriteLine("[conversation] with " + conversationPartnerData.Character.Name);
             PlayerLines.Clear();
-            ConversationSentence start = _sentences.Where(s => !s.IsPlayer && s.InputToken == "start" && s.Holds()).OrderByDescending(s => s.Priority).FirstOrDefault();
+            ConversationSentence start = _sentences.Where(s => !s.IsPlayer && s.InputToken == "start").OrderByDescending(s => s.Priority).FirstOrDefault(s => s.Holds());
             if (start != null)
             {
                 Console.WriteLine("[conversation] " + conversationPartnerData.Character.Name + ": " + start.Text);
