@@ -90,6 +90,8 @@ namespace PartyAIOverhaulCommands.Tests
             MobileParty party = world.Party(world.Lord("Beren"), default, 19).With(p => p.ItemRoster.AddToCounts(DefaultItems.Grain, 2));
             world.Start();
             Assert.Equal(100f, Score(party, GoToSettlement, village));
+            village.ItemRoster.AddToCounts(DefaultItems.Grain, -99);   // nowhere in reach holds 3 days of food: no score
+            Assert.Null(Score(party, GoToSettlement, null));
             party.ItemRoster.AddToCounts(DefaultItems.Grain, 3);
             Assert.Null(Score(party, GoToSettlement, village));
 

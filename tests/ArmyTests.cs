@@ -134,6 +134,14 @@ namespace PartyAIOverhaulCommands.Tests
             Assert.Same(created, _a.Army);
             Assert.Same(_w.Kingdom, created.Kingdom);
             Assert.Contains(_w.MainParty, Game.Current.GameStateManager.GameStates.OfType<MapState>().Single().ArmiesCreated);
+
+            // A leader who is free but not active: the mod's CreateArmy declines and the parties stay out of any army.
+            created = null;
+            _w.MainHero.ChangeState(Hero.CharacterStates.Fugitive);
+            _w.MainParty.Army.DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.CohesionDepleted);
+            _w.Campaign.RunHours(1);
+            Assert.Null(created);
+            Assert.Null(_a.Army ?? _w.MainParty.Army);
         }
 
         [Fact]

@@ -212,6 +212,13 @@ public class GameFixTests
     {
         Config.Value.PartyUnlimitedWageFix = true;
         Assert.Equal((3, 970, true), Recruit());
+
+        // A garrison at its wage limit has no leader whose gold pays: it recruits nothing.
+        Hero notable = _w.Town.Notables[0].With(n => n.VolunteerTypes[0] = TestWorld.Troop);
+        MobileParty garrison = Plain(_w.PlayerClan, p => { p.IsGarrison = true; p.MemberRoster.AddToCounts(new CharacterObject("elite", "Elite", 2500), 2); });
+        CharacterRelationManager.SetHeroRelation(garrison.Party.Owner, notable, 30);
+        _w.Campaign.GetCampaignBehavior<RecruitmentCampaignBehavior>().RecruitVolunteersFromNotable(garrison, _w.Town);
+        Assert.Equal(2, garrison.MemberRoster.TotalRegulars);
     }
 
     [Fact]

@@ -225,6 +225,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     CreateArmy(hero, hero.HomeSettlement, ArmyTypes.Patrolling);
                 else
                     Clan.PlayerClan.Kingdom.CreateArmy(hero, hero.HomeSettlement, ArmyTypes.Patrolling);
+                if (hero.PartyBelongedTo.Army is null)
+                    return;
                 hero.PartyBelongedTo.Army.SetArmyIntervalStartTime();
             }
             if (hero.PartyBelongedTo.Army?.Kingdom != Clan.PlayerClan.Kingdom)
@@ -271,6 +273,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     CreateArmy(hero, hero.HomeSettlement, ArmyTypes.Patrolling);
                 else
                     Clan.PlayerClan.Kingdom.CreateArmy(hero, hero.HomeSettlement, ArmyTypes.Patrolling);
+                if (hero.PartyBelongedTo.Army is null)
+                    return;
                 hero.PartyBelongedTo.Army.SetArmyIntervalStartTime();
             }
             if (hero.PartyBelongedTo.Army?.Kingdom != Clan.PlayerClan.Kingdom)

@@ -35,9 +35,9 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             if (mobileParty.Army != null) return;       //リーダーの受け取る指令に統合する
             if (mobileParty.LeaderHero.Clan != Clan.PlayerClan) return;
 
-            if (mobileParty.Zero_GetNumDaysForFoodToLast()<3)
+            if (mobileParty.Zero_GetNumDaysForFoodToLast()<3 && FindNearestBuyFoodSettlement(mobileParty) is Settlement targetSettlement)
             {
-                p.AddSetBehaviorScore(new TaleWorlds.CampaignSystem.AIBehaviorTuple(FindNearestBuyFoodSettlement(mobileParty), GoToSettlement, false), 100f);
+                p.AddSetBehaviorScore(new TaleWorlds.CampaignSystem.AIBehaviorTuple(targetSettlement, GoToSettlement, false), 100f);
             }
         }
 

@@ -54,7 +54,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                         {
 
                             CharacterObject characterObject3 = notable.VolunteerTypes[num3];
-                            if (characterObject3 != null && mobileParty.LeaderHero.Gold > Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject3, mobileParty.LeaderHero, false))
+                            if (characterObject3 != null && mobileParty.LeaderHero?.Gold > Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject3, mobileParty.LeaderHero, false))
                             {
                                 AccessTools.Method(typeof(RecruitmentCampaignBehavior), "GetRecruitVolunteerFromIndividual", null, null).Invoke(__instance, new object[4] { mobileParty, characterObject3, notable, num3 });
                                 break;
