@@ -132,7 +132,7 @@ namespace PartyAIOverhaulCommands.Tests
             MobileParty light = New(0), heavy = New(1);
 
             Assert.Equal(3, light.ItemRoster.TotalFood);
-            Assert.Equal(3, heavy.ItemRoster.TotalFood);
+            Assert.Equal(0, heavy.ItemRoster.TotalFood);   // the stone alone is more than it can carry
             Assert.Equal(new[] { heavy.Name + " : heavy!" }, InformationManager.Messages.Select(m => m.Information));
         }
 

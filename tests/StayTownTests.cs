@@ -146,6 +146,7 @@ namespace PartyAIOverhaulCommands.Tests
             FactionManager.DeclareWar(w.Kingdom, w.EnemyKingdom);
             Hero.OneToOneConversationHero = w.MainHero;
             Assert.False(behavior.CancelOrderCondition());
+            Hero.OneToOneConversationHero = null;
             ConversationManager talks = w.Campaign.ConversationManager;
             w.Campaign.RunHours(1);
             Assert.Equal(order.OwnerHero.CharacterObject, talks.Conversations.Single().Partner.Character);

@@ -121,7 +121,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                                 var getOrder = mobileParty.LeaderHero.getOrder();
                                 if (getOrder != null && getOrder.Action == "StayTown")
                                 {
-                                    if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction))
+                                    if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction) && Hero.OneToOneConversationHero == null)
                                     {
                                         ConversationCharacterData playerconv = new ConversationCharacterData(CharacterObject.PlayerCharacter, PartyBase.MainParty, false, false, false, false, false, false);
                                         ConversationCharacterData heroconv = new ConversationCharacterData(mobileParty.LeaderHero.CharacterObject, mobileParty.Party, true, true, false, false, false, false);

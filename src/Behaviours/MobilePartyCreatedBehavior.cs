@@ -66,7 +66,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 if (element.EquipmentElement.Item == item)
                 {
-                    var count = (int)(mobileParty.InventoryCapacity / item.Weight);
+                    var count = (int)MathF.Max(0f, (mobileParty.InventoryCapacity - mobileParty.TotalWeightCarried + element.Amount * item.Weight) / item.Weight);
                     count = element.Amount - count;
                     if (count > 0)
                     {

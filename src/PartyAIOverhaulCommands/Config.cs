@@ -63,10 +63,14 @@ namespace PartyAIOverhaulCommands
                 }
 
                 int separator = line.IndexOf('=');
+                if (separator < 0)
+                {
+                    continue;
+                }
                 string name = line.Substring(0, separator).Trim();
                 string value = line.Substring(separator + 1).Trim();
                 PropertyInfo prop = typeof(Config).GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
-                prop.SetValue(config, Convert.ChangeType(value, prop.PropertyType, CultureInfo.InvariantCulture));
+                prop?.SetValue(config, Convert.ChangeType(value, prop.PropertyType, CultureInfo.InvariantCulture));
             }
             return config;
         }
