@@ -255,7 +255,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             }
             if (armyLeader == Hero.MainHero)
             {
-                if (!(Game.Current.GameStateManager.GameStates.Single(S => S is MapState) is MapState mapState))
+                if (!(Game.Current.GameStateManager.GameStates.Single(state => state is MapState) is MapState mapState))
                     return;
                 mapState.OnArmyCreated(MobileParty.MainParty);
             }

@@ -85,12 +85,12 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         }
         private Settlement FindeNearestHideout(MobileParty mobileParty)
         {
-            IEnumerable<Settlement> hideOut = v110Helper.FindSettlementsAroundPosition(mobileParty.Position2D, x => x.IsHideout && x.IsVisible, mobileParty.SeeingRange);
+            IEnumerable<Settlement> hideouts = v110Helper.FindSettlementsAroundPosition(mobileParty.Position2D, x => x.IsHideout && x.IsVisible, mobileParty.SeeingRange);
 
-            IOrderedEnumerable<Settlement> str = hideOut.OrderBy(x => Campaign.Current.Models.MapDistanceModel.GetDistance(mobileParty, x));
-            if (hideOut.Count() <= 0)
+            IOrderedEnumerable<Settlement> hideoutsByDistance = hideouts.OrderBy(x => Campaign.Current.Models.MapDistanceModel.GetDistance(mobileParty, x));
+            if (hideouts.Count() <= 0)
                 return null;
-            return str.First();
+            return hideoutsByDistance.First();
         }
         private float GetHideoutTotalStrength(Settlement hideout)
         {

@@ -30,26 +30,26 @@ namespace PartyAiOverhaulAndCommands
                 var memberLoadDataType = typeof(ObjectLoadData).Assembly.GetType("TaleWorlds.SaveSystem.Load.MemberLoadData");
                 var savedMemberTypeType = typeof(LoadData).Assembly.GetType("TaleWorlds.SaveSystem.SavedMemberType");
                 var memberValues = Traverse.Create(__instance).Field("_memberValues").GetValue();
-                var lastMemberValuesIndex = Traverse.Create(memberValues).Property("Count").GetValue<int>();
-                for (var i = 0; i < lastMemberValuesIndex; i++)
+                var memberValuesCount = Traverse.Create(memberValues).Property("Count").GetValue<int>();
+                for (var i = 0; i < memberValuesCount; i++)
                 {
                     var memberValue = (Traverse.Create(memberValues).Field("_items").GetValue() as Array).GetValue(i);
                     AccessTools.Method(memberLoadDataType, "Read").Invoke(memberValue, null);
-                    var v = Traverse.Create(memberValue).Property("SavedMemberType").GetValue();
-                    if (Enum.GetName(savedMemberTypeType, v) != "CustomStruct")
+                    var savedMemberType = Traverse.Create(memberValue).Property("SavedMemberType").GetValue();
+                    if (Enum.GetName(savedMemberTypeType, savedMemberType) != "CustomStruct")
                     {
                         continue;
                     }
 
-                    var structValue = (int)Traverse.Create(memberValue).Property("Data").GetValue();
-                    if (structValue >= childStructs.Count)
+                    var childStructIndex = (int)Traverse.Create(memberValue).Property("Data").GetValue();
+                    if (childStructIndex >= childStructs.Count)
                     {
                         continue;
                     }
 
-                    var outstruct = childStructs[structValue].Target;
+                    var childStructTarget = childStructs[childStructIndex].Target;
 
-                    AccessTools.Method(memberLoadDataType, "SetCustomStructData").Invoke(memberValue, new[] { outstruct });
+                    AccessTools.Method(memberLoadDataType, "SetCustomStructData").Invoke(memberValue, new[] { childStructTarget });
                 }
 
                 return false;
@@ -121,10 +121,10 @@ namespace PartyAiOverhaulAndCommands
                 }
                 foreach (KeyValuePair<TextObject, Tuple<PartyOrder, Situation>> entry in TempOrderMap)
                 {
-                    Hero h = CampaignCheats.GetHero(entry.Key.ToString());
-                    if (h != null && !h.IsDead)
+                    Hero hero = CampaignCheats.GetHero(entry.Key.ToString());
+                    if (hero != null && !hero.IsDead)
                     {
-                        TempOrderMap2[h.StringId] = entry.Value;
+                        TempOrderMap2[hero.StringId] = entry.Value;
                     }
                 }
                 TempOrderMap.Clear();
@@ -140,8 +140,8 @@ namespace PartyAiOverhaulAndCommands
                 PartyOrder order = leader.getOrder();
                 if (order != null)
                 {
-                    ReturnOrderHero.Situation partySiuation = GetPartySituation(leader);
-                    returnOrderHero.TempOrderMap2[leader.StringId] = new Tuple<PartyOrder, ReturnOrderHero.Situation>(order, partySiuation);
+                    ReturnOrderHero.Situation partySituation = GetPartySituation(leader);
+                    returnOrderHero.TempOrderMap2[leader.StringId] = new Tuple<PartyOrder, ReturnOrderHero.Situation>(order, partySituation);
                 }
             }
 

@@ -10,17 +10,17 @@ namespace PartyAiOverhaulAndCommands
     {
         public static void AddSetBehaviorScore(this PartyThinkParams partyThinkParams, in AIBehaviorTuple aiBehaviorTuple, float score)
         {
-            var _aiBehaviorScores = Traverse.Create(partyThinkParams).Field("_aiBehaviorScores").GetValue<MBList<(AIBehaviorTuple, float)>>();
-            for (int i = 0; i < _aiBehaviorScores.Count; i++)
+            var aiBehaviorScores = Traverse.Create(partyThinkParams).Field("_aiBehaviorScores").GetValue<MBList<(AIBehaviorTuple, float)>>();
+            for (int i = 0; i < aiBehaviorScores.Count; i++)
             {
-                (AIBehaviorTuple, float) score1 = _aiBehaviorScores[i];
-                if (score1.Item1.Equals(aiBehaviorTuple))
+                (AIBehaviorTuple, float) entry = aiBehaviorScores[i];
+                if (entry.Item1.Equals(aiBehaviorTuple))
                 {
-                    _aiBehaviorScores[i] = (_aiBehaviorScores[i].Item1, score);
+                    aiBehaviorScores[i] = (aiBehaviorScores[i].Item1, score);
                     return;
                 }
             }
-            _aiBehaviorScores.Add((aiBehaviorTuple, score));
+            aiBehaviorScores.Add((aiBehaviorTuple, score));
         }
     }
     public static class MBListExtension
@@ -29,9 +29,9 @@ namespace PartyAiOverhaulAndCommands
         {
             for (int i = 0; i < list.Count; i++)
             {
-                var score1 = list[i];
+                var entry = list[i];
 
-                if (score1.Item1.Equals(aIBehaviorTuple))
+                if (entry.Item1.Equals(aIBehaviorTuple))
                 {
                     list[i] = (aIBehaviorTuple, score);
                     return;

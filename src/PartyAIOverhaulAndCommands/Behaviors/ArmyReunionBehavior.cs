@@ -217,7 +217,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             [HarmonyPrefix]
             static void Prefix(ArmyManagementVM __instance)
             {
-                if (PartyAIOverhaulCommands.Config.Value.ArmyAutoRejoin) { MBBindingList<ArmyManagementItemVM> _partiesToRemove;
+                if (PartyAIOverhaulCommands.Config.Value.ArmyAutoRejoin) { MBBindingList<ArmyManagementItemVM> partiesToRemove;
                     foreach (ArmyManagementItemVM item in __instance.PartiesInCart)
                     {
 
@@ -228,10 +228,10 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             PartyAIOverhaulCommands.HeroExtension.cancelOrder(item.Party.LeaderHero);
                         }
                     }
-                    _partiesToRemove = Traverse.Create(__instance).Field("_partiesToRemove").GetValue<MBBindingList<ArmyManagementItemVM>>();
+                    partiesToRemove = Traverse.Create(__instance).Field("_partiesToRemove").GetValue<MBBindingList<ArmyManagementItemVM>>();
                     if (MobileParty.MainParty != null && MobileParty.MainParty.Army != null)
                     {
-                        foreach (ArmyManagementItemVM item in _partiesToRemove)
+                        foreach (ArmyManagementItemVM item in partiesToRemove)
                         {
                             MyArmyExtension.RemoveMemberList(MobileParty.MainParty.Army, item.Party.LeaderHero);
                         }
@@ -276,13 +276,13 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             typeof(GameMenuOverlay).Assembly.
                             GetType("TaleWorlds.CampaignSystem.ViewModelCollection.GameMenu.Overlay.GameMenuOverlay+MenuOverlayContextList"), o
                             );
-                bool isEnemy = menuOverlayContextListName == "ArmyDismiss";
-                if (isEnemy)
+                bool isArmyDismiss = menuOverlayContextListName == "ArmyDismiss";
+                if (isArmyDismiss)
                 {
-                    GameMenuPartyItemVM _contextMenuItem = Traverse.Create(__instance).Field("_contextMenuItem").GetValue<GameMenuPartyItemVM>();
-                    if (_contextMenuItem != null)
+                    GameMenuPartyItemVM contextMenuItem = Traverse.Create(__instance).Field("_contextMenuItem").GetValue<GameMenuPartyItemVM>();
+                    if (contextMenuItem != null)
                     {
-                        MyArmyExtension.RemoveMemberList(_contextMenuItem.Party.MobileParty.Army, _contextMenuItem.Party.LeaderHero);
+                        MyArmyExtension.RemoveMemberList(contextMenuItem.Party.MobileParty.Army, contextMenuItem.Party.LeaderHero);
                     }
                 }
             }

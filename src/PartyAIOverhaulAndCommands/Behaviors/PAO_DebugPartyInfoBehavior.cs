@@ -115,11 +115,11 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 		private string CreatePartyInfoCode(PartyInfo partyInfo, PartyAIOverhaulCommands.Config config, PartyAIOverhaulCommands.PartyOrder partyOrder, PartyPerpetualOrder perpetualOrder)
 		{
 			PAO_Serializer serializer = new PAO_Serializer(new Func<object, object>((value) => ByteSerializerRule(value)));
-			var ret0 = serializer.ByteSerialize3(partyInfo, fieldOrder: null, propertyOrder: PartyOrders);
-			var ret1 = serializer.ByteSerialize3(config, fieldOrder: null, propertyOrder: ConfigOrders);
-			var ret2 = serializer.ByteSerialize3(partyOrder, fieldOrder: null, propertyOrder: OrderOrders);
-			var ret3 = serializer.ByteSerialize3(perpetualOrder, fieldOrder: null, propertyOrder: PerpetualOrders);
-			var bytes = ret0.Concat(ret1).Concat(ret2).Concat(ret3).ToArray();
+			var partyInfoBytes = serializer.ByteSerialize3(partyInfo, fieldOrder: null, propertyOrder: PartyInfoOrders);
+			var configBytes = serializer.ByteSerialize3(config, fieldOrder: null, propertyOrder: ConfigOrders);
+			var orderBytes = serializer.ByteSerialize3(partyOrder, fieldOrder: null, propertyOrder: OrderOrders);
+			var perpetualOrderBytes = serializer.ByteSerialize3(perpetualOrder, fieldOrder: null, propertyOrder: PerpetualOrders);
+			var bytes = partyInfoBytes.Concat(configBytes).Concat(orderBytes).Concat(perpetualOrderBytes).ToArray();
 
 			return Convert.ToBase64String(Compress(bytes));
 		}
@@ -133,20 +133,20 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 				byte[] resultBytes = Decompress(data);
 				using (var deserializer = new PAO_Deserializer(ByteDeserializerRule, DisplayRule, resultBytes))
 				{
-					var ret0 = deserializer.ByteDeserialize2<PartyInfo>(fieldOrder: null, propertyOrder: PartyOrders);
-					var ret1 = deserializer.ByteDeserialize2<PartyAIOverhaulCommands.Config>(fieldOrder: null, propertyOrder: ConfigOrders);
-					var ret2 = deserializer.ByteDeserialize2<PartyAIOverhaulCommands.PartyOrder>(fieldOrder: null, propertyOrder: OrderOrders);
-					var ret3 = deserializer.ByteDeserialize2<PartyPerpetualOrder>(fieldOrder: null, propertyOrder: PerpetualOrders);
+					var partyInfoText = deserializer.ByteDeserialize2<PartyInfo>(fieldOrder: null, propertyOrder: PartyInfoOrders);
+					var configText = deserializer.ByteDeserialize2<PartyAIOverhaulCommands.Config>(fieldOrder: null, propertyOrder: ConfigOrders);
+					var orderText = deserializer.ByteDeserialize2<PartyAIOverhaulCommands.PartyOrder>(fieldOrder: null, propertyOrder: OrderOrders);
+					var perpetualOrderText = deserializer.ByteDeserialize2<PartyPerpetualOrder>(fieldOrder: null, propertyOrder: PerpetualOrders);
 
 					StringBuilder sb = new StringBuilder();
 					sb.AppendLine("#PartyInfo");
-					sb.AppendLine(ret0);
+					sb.AppendLine(partyInfoText);
 					sb.AppendLine("#Config");
-					sb.AppendLine(ret1);
+					sb.AppendLine(configText);
 					sb.AppendLine("#Order");
-					sb.AppendLine(ret2);
+					sb.AppendLine(orderText);
 					sb.AppendLine("#PerpetualOrder");
-					sb.AppendLine(ret3);
+					sb.AppendLine(perpetualOrderText);
 
 					result = sb.ToString();
 				}
@@ -309,7 +309,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 			return ret;
 		}
 
-		private string PartyOrders { get; set; } = "Clan,Kingdom,Mercenary,GameVer,Party,Army,Player,Lord,Companion,Relation";
+		private string PartyInfoOrders { get; set; } = "Clan,Kingdom,Mercenary,GameVer,Party,Army,Player,Lord,Companion,Relation";
 		private string ConfigOrders { get; set; } = 
 			"RelationRaidingPositiveMultMin,RelationRaidingNegativeMultMax,RelationSiegingPositiveMultMin,RelationSiegingNegativeMultMax," +
 			"SameCultureRaidingMult,SameCultureSiegingMult,OrderEscortEngageHoldKey,EnableDebugCancelAllOrders,MinimumDaysFoodToLastWhileBuyingFood," +

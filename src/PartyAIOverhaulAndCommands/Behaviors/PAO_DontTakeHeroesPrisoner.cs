@@ -37,34 +37,34 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             var firstHandler = Traverse.Create(mbEvent).Field("_nonSerializedListenerList").GetValue();
 
             //末尾のハンドラー保持オブジェクト（先頭から辿る）
-            object penultHandlerobj = firstHandler;
+            object lastHandler = firstHandler;
 
             //二番目のハンドラー保持オブジェクト
-            object targetPenultHandlerobj = null;
+            object secondHandler = null;
 
             var nextHandler = Traverse.Create(firstHandler).Field("Next").GetValue();
             if (nextHandler != null)
             {
-                targetPenultHandlerobj = nextHandler;
+                secondHandler = nextHandler;
             }
 
             //nextの参照が終了するまで繰り返し、末尾のハンドラー保持オブジェクトを取得
-            while (Traverse.Create(penultHandlerobj).Field("Next").GetValue() != null)
+            while (Traverse.Create(lastHandler).Field("Next").GetValue() != null)
             {
-                penultHandlerobj = Traverse.Create(penultHandlerobj).Field("Next").GetValue();
+                lastHandler = Traverse.Create(lastHandler).Field("Next").GetValue();
             }
 
             //末尾のハンドラーの次に先頭のハンドラーを繋ぐ
-            Traverse.Create(penultHandlerobj).Field("Next").SetValue(firstHandler);
+            Traverse.Create(lastHandler).Field("Next").SetValue(firstHandler);
 
             //先頭だったハンドラーの次の参照を空に更新
             Traverse.Create(firstHandler).Field("Next").SetValue(null);
 
             //二番目のハンドラーがある場合
-            if (targetPenultHandlerobj != null)
+            if (secondHandler != null)
             {
                 //二番目のハンドラーをリストの先頭として再代入.
-                Traverse.Create(mbEvent).Field("_nonSerializedListenerList").SetValue(targetPenultHandlerobj);
+                Traverse.Create(mbEvent).Field("_nonSerializedListenerList").SetValue(secondHandler);
             }
         }
 

@@ -192,9 +192,9 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             }
             public static void SyncData(IDataStore dataStore)
             {
-                var LDPSLD = LeaderDiedPartySizeLimitDictionary;
-                dataStore.SyncData("LeaderDiedPartySizeLimitDictionary", ref LDPSLD);
-                LeaderDiedPartySizeLimitDictionary = LDPSLD;
+                var dictionary = LeaderDiedPartySizeLimitDictionary;
+                dataStore.SyncData("LeaderDiedPartySizeLimitDictionary", ref dictionary);
+                LeaderDiedPartySizeLimitDictionary = dictionary;
             }
 
             static void RemovePartySizeLimit(MobileParty mobileParty)
@@ -260,13 +260,13 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 partySizeLimit = 0;
                 leaderSizeLimit = 0;
-                bool flag = LeaderDiedPartySizeLimitDictionary.TryGetValue(mobileParty, out var setTuple);
-                if(flag)
+                bool found = LeaderDiedPartySizeLimitDictionary.TryGetValue(mobileParty, out var setTuple);
+                if(found)
                 {
                     partySizeLimit = setTuple.PartySizeLimit;
                     leaderSizeLimit = setTuple.LeaderSizeLimit;
                 }
-                return flag;
+                return found;
             }
 
             public static void DelaySetLeaderDiedPartySizeLimit(MobileParty mobileParty, int partySizeLimit, int leaderSizeLimit)
@@ -301,7 +301,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     if(hero != null && !hero.IsDead)
                     {
                         TeleportationCampaignBehavior campaignBehavior = Campaign.Current.GetCampaignBehavior<TeleportationCampaignBehavior>();
-                        if(campaignBehavior != null && campaignBehavior.GetTargetOfTeleportingHero(hero, out bool returnByDeath, out bool toParty, out IMapPoint targetMapPoint))
+                        if(campaignBehavior != null && campaignBehavior.GetTargetOfTeleportingHero(hero, out bool isGovernor, out bool toParty, out IMapPoint targetMapPoint))
                         {
                             if(toParty)
                             {
@@ -434,7 +434,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             }
             public void SyncData(IDataStore dataStore) // init and load
             {
-                var CPSLD = Instance; dataStore.SyncData("ChangePartySizeLimitDictionary2", ref CPSLD); Instance = CPSLD;
+                var instance = Instance; dataStore.SyncData("ChangePartySizeLimitDictionary2", ref instance); Instance = instance;
             }
 
             public bool TooManyTroopsMessage(MobileParty mobileParty)

@@ -63,13 +63,13 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                         {
                             foreach (KeyValuePair<Hero, PartyOrder> pair in PartyAICommandsBehavior.Instance.order_map)
                             {
-                                Hero hero1 = pair.Key;
-                                PartyOrder one_order = pair.Value;
+                                Hero hero = pair.Key;
+                                PartyOrder order = pair.Value;
 
-                                if (hero1 != null && one_order != null && hero1.PartyBelongedTo != null && one_order.Behavior == AiBehavior.EscortParty && one_order.TargetParty == MobileParty.MainParty)
+                                if (hero != null && order != null && hero.PartyBelongedTo != null && order.Behavior == AiBehavior.EscortParty && order.TargetParty == MobileParty.MainParty)
                                 {
-                                    hero1.PartyBelongedTo.Ai.SetMoveEscortParty(one_order.TargetParty);
-                                    one_order.TempTargetParty = null;
+                                    hero.PartyBelongedTo.Ai.SetMoveEscortParty(order.TargetParty);
+                                    order.TempTargetParty = null;
                                 }
                             }
                         }

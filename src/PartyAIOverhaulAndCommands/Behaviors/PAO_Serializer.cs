@@ -64,8 +64,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             List<byte[]> list = new List<byte[]>();
             if (fieldOrder != null)
             { 
-                var list0 = fieldOrder.Split(',');
-                foreach (var order in list0)
+                var fieldNames = fieldOrder.Split(',');
+                foreach (var order in fieldNames)
                 {
                     var field = fields.Where(x => x.Name == order).First();
                     list.Add(Rule.Invoke(field.GetValue(data)) as byte[]);
@@ -73,8 +73,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             }
             if (propertyOrder != null)
             {
-                var list1 = propertyOrder.Split(',');
-                foreach (var order in list1)
+                var propertyNames = propertyOrder.Split(',');
+                foreach (var order in propertyNames)
                 {
                     var property = properties.Where(x => x.Name == order).First();
                     list.Add(Rule.Invoke(property.GetValue(data)) as byte[]);
@@ -104,8 +104,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 if (fieldOrder != null)
                 {
-                    var list0 = fieldOrder.Split(',');
-                    foreach (var order in list0)
+                    var fieldNames = fieldOrder.Split(',');
+                    foreach (var order in fieldNames)
                     {
                         var field = fields.Where(x => x.Name == order).First();
                         list.Add(Rule.Invoke(field.GetValue(data)) as byte[]);
@@ -113,8 +113,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                 }
                 if (propertyOrder != null)
                 {
-                    var list1 = propertyOrder.Split(',');
-                    foreach (var order in list1)
+                    var propertyNames = propertyOrder.Split(',');
+                    foreach (var order in propertyNames)
                     {
                         var property = properties.Where(x => x.Name == order).First();
                         list.Add(Rule.Invoke(property.GetValue(data)) as byte[]);
@@ -207,31 +207,31 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 			PropertyInfo[] properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Public);
 			FieldInfo[] fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public);
 
-			var def = Activator.CreateInstance(type) as T;
+			var defaults = Activator.CreateInstance(type) as T;
 
 			StringBuilder sb = new StringBuilder();
 			if (Reader.ReadByte() == 1)
 			{
 				if (fieldOrder != null)
 				{
-					var list0 = fieldOrder.Split(',');
-					foreach (var order in list0)
+					var fieldNames = fieldOrder.Split(',');
+					foreach (var order in fieldNames)
 					{
 						var field = fields.Where(x => x.Name == order).First();
 						var value = Rule.Invoke(field.FieldType, Reader);
-						var value0 = field.GetValue(def);
-						sb.AppendLine(DisplayRule.Invoke(type, field, value, value0));
+						var defaultValue = field.GetValue(defaults);
+						sb.AppendLine(DisplayRule.Invoke(type, field, value, defaultValue));
 					}
 				}
 				if (propertyOrder != null)
 				{
-					var list1 = propertyOrder.Split(',');
-					foreach (var order in list1)
+					var propertyNames = propertyOrder.Split(',');
+					foreach (var order in propertyNames)
 					{
 						var property = properties.Where(x => x.Name == order).First();
 						var value = Rule.Invoke(property.PropertyType, Reader);
-						var value0 = property.GetValue(def);
-						sb.AppendLine(DisplayRule.Invoke(type, property, value, value0));
+						var defaultValue = property.GetValue(defaults);
+						sb.AppendLine(DisplayRule.Invoke(type, property, value, defaultValue));
 					}
 				}
 			}

@@ -50,27 +50,27 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             private static ArmyManagementVM GetArmyManagementVM()
             {
                 ArmyManagementVM armyManagementVM = null;
-                var topscreen = TaleWorlds.ScreenSystem.ScreenManager.TopScreen;
+                var topScreen = TaleWorlds.ScreenSystem.ScreenManager.TopScreen;
 
-                if(topscreen.GetType() == typeof(SandBox.View.Map.MapScreen))
+                if(topScreen.GetType() == typeof(SandBox.View.Map.MapScreen))
                 {
-                    var mapScreen = topscreen as SandBox.View.Map.MapScreen;
+                    var mapScreen = topScreen as SandBox.View.Map.MapScreen;
                     if(mapScreen.IsInArmyManagement == true)
                     {
-                        var gauntlLMapView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapOverlayView>();
-                        if(gauntlLMapView != null)
+                        var mapOverlayView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapOverlayView>();
+                        if(mapOverlayView != null)
                         {
-                            armyManagementVM = Traverse.Create(gauntlLMapView).Field("_armyManagementDatasource").GetValue<ArmyManagementVM>();
+                            armyManagementVM = Traverse.Create(mapOverlayView).Field("_armyManagementDatasource").GetValue<ArmyManagementVM>();
                         }
                         else
                         {
-                            var gauntlLMapBarView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapBarView>();
-                            if(gauntlLMapBarView != null)
+                            var mapBarView = mapScreen.GetMapView<SandBox.GauntletUI.Map.GauntletMapBarView>();
+                            if(mapBarView != null)
                             {
-                                var gauntlLMapBarGlobalLayer = Traverse.Create(gauntlLMapBarView).Field("_gauntletMapBarGlobalLayer").GetValue<SandBox.GauntletUI.Map.GauntletMapBarGlobalLayer>();
-                                if(gauntlLMapBarGlobalLayer != null)
+                                var mapBarGlobalLayer = Traverse.Create(mapBarView).Field("_gauntletMapBarGlobalLayer").GetValue<SandBox.GauntletUI.Map.GauntletMapBarGlobalLayer>();
+                                if(mapBarGlobalLayer != null)
                                 {
-                                    armyManagementVM = Traverse.Create(gauntlLMapBarGlobalLayer).Field("_armyManagementVM").GetValue<ArmyManagementVM>();
+                                    armyManagementVM = Traverse.Create(mapBarGlobalLayer).Field("_armyManagementVM").GetValue<ArmyManagementVM>();
                                 }
                             }
                         }
@@ -85,14 +85,14 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 if(__instance.GetType() == typeof(ArmyManagementItemVM))
                 {
-                    var armymanagement_VM_FromTrueSight = __instance as ArmyManagementItemVM;
+                    var itemVM = __instance as ArmyManagementItemVM;
                     if(commandName == "ExecuteRightClick")
                     {
-                        var targetParty = armymanagement_VM_FromTrueSight.Party;
+                        var targetParty = itemVM.Party;
                         if (targetParty != null && targetParty.LeaderHero != null)
                         {
-                            var army_VM = GetArmyManagementVM();
-                            if (army_VM != null)
+                            var armyManagementVM = GetArmyManagementVM();
+                            if (armyManagementVM != null)
                             {
                                 if (TaleWorlds.CampaignSystem.Encounters.PlayerEncounter.Current != null || TaleWorlds.CampaignSystem.Settlements.Locations.LocationComplex.Current != null || TaleWorlds.CampaignSystem.Campaign.Current.CurrentMenuContext != null)
                                 {
@@ -113,7 +113,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                                         InformationManager.ShowInquiry(new InquiryData("Hero is busy", "This hero seems to be too busy to respond.", true, false, "OK", "", null, null));
                                     }
                                 }
-                                army_VM.ExecuteCancel();
+                                armyManagementVM.ExecuteCancel();
                             }
                         }
                     }
