@@ -43,18 +43,18 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
         private Settlement FindNearestBuyFoodSettlement(MobileParty mobileParty)
         {
-            var targetSettlement = v110Helper.FindSettlementsAroundPosition(mobileParty.Position2D, x => !TaleWorlds.CampaignSystem.FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, x.MapFaction), 300).Where(x =>
+            var settlements = v110Helper.FindSettlementsAroundPosition(mobileParty.Position2D, x => !TaleWorlds.CampaignSystem.FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, x.MapFaction), 300).Where(x =>
                         x.IsTown && x.IsRaided == false ||
                         x.IsVillage && x.IsRaided == false).OrderBy(x =>
                             Campaign.Current.Models.MapDistanceModel.GetDistance(mobileParty, x));
 
-            float a = Math.Abs(mobileParty.FoodChange) * 3;
-            Settlement TargetStl = null;
-            foreach (var str in targetSettlement)
+            float foodForThreeDays = Math.Abs(mobileParty.FoodChange) * 3;
+            Settlement targetSettlement = null;
+            foreach (var settlement in settlements)
             {
-                if (str.ItemRoster.TotalFood >= a) { TargetStl = str; break; }
+                if (settlement.ItemRoster.TotalFood >= foodForThreeDays) { targetSettlement = settlement; break; }
             }
-            return TargetStl;
+            return targetSettlement;
         }
         private int FoodCalc(MobileParty mobileParty)
         {
@@ -87,17 +87,12 @@ namespace PartyAiOverhaulAndCommands.Behaviors
     {
         public static int Zero_GetNumDaysForFoodToLast(this MobileParty mobileParty)
         {
-            int value = 0;
-            int value2 = mobileParty.GetNumDaysForFoodToLast();
-            if (value2 == int.MinValue)
+            int days = mobileParty.GetNumDaysForFoodToLast();
+            if (days == int.MinValue)
             {
-                value = mobileParty.ItemRoster.TotalFood;
+                days = mobileParty.ItemRoster.TotalFood;
             }
-            else
-            {
-                value = value2;
-            }
-            return value;
+            return days;
         }
     }
 }

@@ -43,11 +43,11 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     PartyPerpetualOrderExtension.SetPartyWageLimit(warParty.MobileParty.LeaderHero, warParty.MobileParty.PaymentLimit);
                 }
             }
-            foreach (Hero i in PartyPerpetualOrderExtension.GetAllHeroPerpetualOrders())
+            foreach (Hero hero in PartyPerpetualOrderExtension.GetAllHeroPerpetualOrders())
             {
-                if (PartyPerpetualOrderExtension.GetPartyWageLimit(i) == 0)
+                if (PartyPerpetualOrderExtension.GetPartyWageLimit(hero) == 0)
                 {
-                    PartyPerpetualOrderExtension.SetPartyWageLimit(i, TaleWorlds.CampaignSystem.Campaign.Current.Models.PartyWageModel.MaxWage);
+                    PartyPerpetualOrderExtension.SetPartyWageLimit(hero, TaleWorlds.CampaignSystem.Campaign.Current.Models.PartyWageModel.MaxWage);
                 }
             }
         }
@@ -102,14 +102,12 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         {
             public static void ManualPatch(Harmony harmony)
             {
-                var t = typeof(MobileParty);
-                HarmonyManualExtension.HarmonyManualPatch(typeof(PAO_PaymentLimitPatch), harmony, t, nameof(MobileParty.SetWagePaymentLimit), null);
+                HarmonyManualExtension.HarmonyManualPatch(typeof(PAO_PaymentLimitPatch), harmony, typeof(MobileParty), nameof(MobileParty.SetWagePaymentLimit), null);
             }
 
             public static void UnManualPatch(Harmony harmony)
             {
-                var t = typeof(MobileParty);
-                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_PaymentLimitPatch), harmony, t, nameof(MobileParty.SetWagePaymentLimit), null);
+                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_PaymentLimitPatch), harmony, typeof(MobileParty), nameof(MobileParty.SetWagePaymentLimit), null);
             }
 
             private static void Postfix(MobileParty __instance, int newLimit)

@@ -70,12 +70,12 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             {
                                 if (Hero.OneToOneConversationHero.PartyBelongedTo.LeaderHero == Hero.OneToOneConversationHero)
                                 {
-                                    var getOrder = Hero.OneToOneConversationHero.getOrder();
-                                    if (getOrder != null)
+                                    var order = Hero.OneToOneConversationHero.getOrder();
+                                    if (order != null)
                                     {
-                                        if (getOrder.Action == "StayTown")
+                                        if (order.Action == "StayTown")
                                         {
-                                            if (FactionManager.IsAtWarAgainstFaction(Hero.OneToOneConversationHero.MapFaction, getOrder.TargetSettlement.MapFaction))
+                                            if (FactionManager.IsAtWarAgainstFaction(Hero.OneToOneConversationHero.MapFaction, order.TargetSettlement.MapFaction))
                                             {
                                                 return true;
                                             }
@@ -93,14 +93,14 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
         public void CancelOrderConsequence()
         {
-            var getOrder = Hero.OneToOneConversationHero.getOrder();
-            if (getOrder != null)
+            var order = Hero.OneToOneConversationHero.getOrder();
+            if (order != null)
             {
-                if (getOrder.Action == "StayTown")
+                if (order.Action == "StayTown")
                 {
-                    PartyAiOverhaulCommands.MyTextVariableExtension.PAO_RefreshAllVariable(getOrder);
-                    getOrder.OwnerHero.cancelOrder();
-                    getOrder.OwnerHero.RemoveCancelOrder();
+                    PartyAiOverhaulCommands.MyTextVariableExtension.PAO_RefreshAllVariable(order);
+                    order.OwnerHero.cancelOrder();
+                    order.OwnerHero.RemoveCancelOrder();
                 }
             }
         }
@@ -118,10 +118,10 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                         {
                             if (mobileParty.LeaderHero.Clan == Clan.PlayerClan)
                             {
-                                var getOrder = mobileParty.LeaderHero.getOrder();
-                                if (getOrder != null && getOrder.Action == "StayTown")
+                                var order = mobileParty.LeaderHero.getOrder();
+                                if (order != null && order.Action == "StayTown")
                                 {
-                                    if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction) && Hero.OneToOneConversationHero == null)
+                                    if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, order.TargetSettlement.MapFaction) && Hero.OneToOneConversationHero == null)
                                     {
                                         ConversationCharacterData playerconv = new ConversationCharacterData(CharacterObject.PlayerCharacter, PartyBase.MainParty, false, false, false, false, false, false);
                                         ConversationCharacterData heroconv = new ConversationCharacterData(mobileParty.LeaderHero.CharacterObject, mobileParty.Party, true, true, false, false, false, false);
@@ -139,7 +139,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         {
             var settlements = Campaign.Current.Settlements;
             Settlement target = null;
-            float num = 999999;
+            float nearestDistance = 999999;
 
             foreach (var settlement in settlements)
             {
@@ -150,9 +150,9 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     {
                         if (settlement.IsUnderRaid || settlement.IsUnderSiege)
                         {
-                            if (dist < num)
+                            if (dist < nearestDistance)
                             {
-                                num = dist;
+                                nearestDistance = dist;
                                 target = settlement;
                             }
                         }
@@ -187,28 +187,28 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 if (party is not null && partyThinkParams is not null && party.ActualClan == Clan.PlayerClan && party.Army == null && party.LeaderHero is not null) // 군대 안 들어간 애들, 영웅이 있는 애들만
                 {
-                    var getOrder = party.LeaderHero.getOrder();
-                    if (getOrder is not null)
+                    var order = party.LeaderHero.getOrder();
+                    if (order is not null)
                     {
-                        if (getOrder.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
+                        if (order.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
                         {
                             if (CheckKingdomWar())  // 어느 왕국과든 전쟁 상태인가?
                             {
-                                if (getOrder.Behavior != AiBehavior.EscortParty)
+                                if (order.Behavior != AiBehavior.EscortParty)
                                 {
                                     if (partyThinkParams.AIBehaviorScores.Where(x => x.Item1.AiBehavior == AiBehavior.EngageParty && x.Item2 >= 1f).Count() <= 0) // 교전 명령이 없다면
                                     {
                                         if (party.HasLimitedWage() == false && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 ||
                                             party.HasLimitedWage() == true && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 && party.TotalWage <= party.PaymentLimit * 0.5)
                                         {
-                                            if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString())) // 부대가 마을에 위치하지 않고, 도착지가 지정마을이 아닌경우에 이동하라.
+                                            if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != order.TargetSettlement.Name.ToString())) // 부대가 마을에 위치하지 않고, 도착지가 지정마을이 아닌경우에 이동하라.
                                             {
-                                                partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                                partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
                                                 return;
                                             }
-                                            else if (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())
+                                            else if (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == order.TargetSettlement.Name.ToString())
                                             {
-                                                PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(getOrder);
+                                                PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(order);
                                                 return;
                                             }
                                         }
@@ -216,18 +216,18 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                                 }
                                 else // 만약 약탈된 경우라면 복원시키러 가도록 만든다.
                                 {
-                                    if (CheckEnemyTargetStayTown(party, getOrder.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
+                                    if (CheckEnemyTargetStayTown(party, order.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
                                     {
-                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetStayTown(getOrder);
-                                        if (getOrder.TargetSettlement.IsUnderRaid || getOrder.TargetSettlement.IsUnderSiege)
+                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetStayTown(order);
+                                        if (order.TargetSettlement.IsUnderRaid || order.TargetSettlement.IsUnderSiege)
                                         {
-                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
 
                                             return;
                                         }
-                                        else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString()))
+                                        else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != order.TargetSettlement.Name.ToString()))
                                         {
-                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
                                             return;
                                         }
                                     }
@@ -235,13 +235,13 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             }
                             else // 킹덤 전쟁 상태가 아닌경우, 그냥 태업해놓기.
                             {
-                                if (getOrder.Behavior == AiBehavior.EscortParty) // 영지 지키는 상태
+                                if (order.Behavior == AiBehavior.EscortParty) // 영지 지키는 상태
                                 {
-                                    if (CheckEnemyTargetStayTown(party, getOrder.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
+                                    if (CheckEnemyTargetStayTown(party, order.TargetSettlement)) // 만약 주변에 적부대가 마을로 들어오려는지 체크하라.
                                     {
-                                        if ((party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())) // 부대가 마을에 위치한 경우, 아직 현 위치에 강제로 머물라.
+                                        if ((party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() == order.TargetSettlement.Name.ToString())) // 부대가 마을에 위치한 경우, 아직 현 위치에 강제로 머물라.
                                         {
-                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                            partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
                                             return;
                                         }
                                         else
@@ -249,21 +249,21 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                                             if (party.HasLimitedWage() == false && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 ||
                                                 party.HasLimitedWage() == true && party.Party.NumberOfAllMembers <= party.Party.PartySizeLimit * 0.5 && party.TotalWage <= party.PaymentLimit * 0.5)
                                             {
-                                                if (getOrder.TargetSettlement.IsUnderRaid || getOrder.TargetSettlement.IsUnderSiege)
+                                                if (order.TargetSettlement.IsUnderRaid || order.TargetSettlement.IsUnderSiege)
                                                 {
-                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
+                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement.LastAttackerParty, AiBehavior.EngageParty, false), 99f);
                                                     return;
                                                 }
-                                                else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != getOrder.TargetSettlement.Name.ToString()))
+                                                else if (party.CurrentSettlement == null || (party.CurrentSettlement != null && party.CurrentSettlement.Name.ToString() != order.TargetSettlement.Name.ToString()))
                                                 {
-                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(getOrder.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
+                                                    partyThinkParams.AddSetBehaviorScore(new AIBehaviorTuple(order.TargetSettlement, AiBehavior.GoToSettlement, false), 99f);
                                                 }
                                             }
                                         }
                                     }
                                     else // 만약 약탈이 끝난 경우라면 주둔군으로 순찰을 보냄
                                     {
-                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(getOrder);
+                                        PartyAIOverhaulCommands.PartyOrder.PartyOrderBuilder.Instance.SetPatrol(order);
                                         return;
                                     }
                                 }
@@ -296,7 +296,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
             private static bool CheckEnemyTargetStayTown(MobileParty myParty, Settlement settlement)
             {
-                bool bool223 = false;
+                bool isTargeted = false;
                 foreach (var mobileparty in MobileParty.All)
                 {
                     if (mobileparty != null)
@@ -311,7 +311,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                                     {
                                         if ((mobileparty.TargetSettlement != null && mobileparty.TargetSettlement == settlement) || (mobileparty.ShortTermTargetSettlement != null && mobileparty.ShortTermTargetSettlement == settlement) || (mobileparty.ShortTermTargetParty != null && mobileparty.ShortTermTargetParty.Party != null && mobileparty.ShortTermTargetParty.Party == settlement.Party))
                                         {
-                                            bool223 = true;
+                                            isTargeted = true;
                                             break;
                                         }
                                     }
@@ -320,7 +320,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                         }
                     }
                 }
-                return bool223;
+                return isTargeted;
             }
         }
 
@@ -342,14 +342,14 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                             {
                                 if (mobileParty.LeaderHero.Clan == Clan.PlayerClan)
                                 {
-                                    var getOrder = mobileParty.LeaderHero.getOrder();
-                                    if (getOrder != null && getOrder.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
+                                    var order = mobileParty.LeaderHero.getOrder();
+                                    if (order != null && order.Action == "StayTown") // 영지 방어 명령을 내려본 적이 있다.
                                     {
-                                        if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, getOrder.TargetSettlement.MapFaction) == false)
+                                        if (FactionManager.IsAtWarAgainstFaction(mobileParty.MapFaction, order.TargetSettlement.MapFaction) == false)
                                         {
-                                            if (mobileParty.CurrentSettlement is not null && mobileParty.CurrentSettlement.Name.ToString() == getOrder.TargetSettlement.Name.ToString())
+                                            if (mobileParty.CurrentSettlement is not null && mobileParty.CurrentSettlement.Name.ToString() == order.TargetSettlement.Name.ToString())
                                             {
-                                                if (getOrder.Behavior != AiBehavior.EscortParty)
+                                                if (order.Behavior != AiBehavior.EscortParty)
                                                 {
                                                     if (CheckFood(mobileParty) == false)
                                                     {
@@ -378,43 +378,41 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
             private static bool CheckFood(MobileParty mobileParty)
             {
-                bool bool223 = false;
-                MobileParty targetMobileparty = mobileParty;
-                if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(targetMobileparty) < 3)
+                bool isShortOfFood = false;
+                if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(mobileParty) < 3)
                 {
-                    TryBuyingFood172(targetMobileparty, targetMobileparty.CurrentSettlement);
-                    if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(targetMobileparty) < 3)
+                    TryBuyingFood172(mobileParty, mobileParty.CurrentSettlement);
+                    if (PAO_DivideByZero.Zero_GetNumDaysForFoodToLast(mobileParty) < 3)
                     {
-                        bool223 = true;
+                        isShortOfFood = true;
                     }
                 }
 
-                return bool223;
+                return isShortOfFood;
             }
 
             private static void TryBuyingFood172(MobileParty mobileParty, Settlement settlement)
             {
                 int totalFoodAtInventory = mobileParty.TotalFoodAtInventory;
-                float b = mobileParty.FoodChange;
-                float num = MathF.Max(0.1f, -b);
-                int num2 = MBRandom.RoundRandomized((PartyAIOverhaulCommands.Config.Value.MinimumDaysFoodToLastWhileBuyingFood) * ((mobileParty.Army != null) ? 1.5f : 1f) * (0.1f + num)) - totalFoodAtInventory;
-                num2 = (int)MathF.Clamp(num2, 0, settlement.ItemRoster.TotalFood);
+                float dailyFoodConsumption = MathF.Max(0.1f, -mobileParty.FoodChange);
+                int foodToBuy = MBRandom.RoundRandomized((PartyAIOverhaulCommands.Config.Value.MinimumDaysFoodToLastWhileBuyingFood) * ((mobileParty.Army != null) ? 1.5f : 1f) * (0.1f + dailyFoodConsumption)) - totalFoodAtInventory;
+                foodToBuy = (int)MathF.Clamp(foodToBuy, 0, settlement.ItemRoster.TotalFood);
                 if (mobileParty.Army != null)
                 {
-                    num2 = (int)((double)num2 * Math.Max(0.2199999988079071, 1.0 - Math.Pow((double)(mobileParty.Army.LeaderPartyAndAttachedPartiesCount * 0.11f), 2.0)));
+                    foodToBuy = (int)(foodToBuy * Math.Max(0.22f, 1.0 - Math.Pow(mobileParty.Army.LeaderPartyAndAttachedPartiesCount * 0.11f, 2.0)));
                 }
-                for (int i = 0; i < num2; i++)
+                for (int i = 0; i < foodToBuy; i++)
                 {
                     ItemRosterElement itemRosterElement;
-                    float num3;
+                    float price;
 
-                    Campaign.Current.Models.PartyFoodBuyingModel.FindItemToBuy(mobileParty, settlement, out itemRosterElement, out num3);
+                    Campaign.Current.Models.PartyFoodBuyingModel.FindItemToBuy(mobileParty, settlement, out itemRosterElement, out price);
 
                     if (itemRosterElement.EquipmentElement.Item == null)
                     {
                         break;
                     }
-                    if (num3 <= mobileParty.LeaderHero.Gold)
+                    if (price <= mobileParty.LeaderHero.Gold)
                     {
                         SellItemsAction.Apply(settlement.Party, mobileParty.Party, itemRosterElement, 1, null);
                     }

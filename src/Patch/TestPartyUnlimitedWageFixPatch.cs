@@ -21,42 +21,42 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             {
                 foreach (Hero notable in settlement.Notables)
                 {
-                    int num = MBRandom.RandomInt(6);
-                    int num2 = Campaign.Current.Models.VolunteerModel.MaximumIndexHeroCanRecruitFromHero(mobileParty.IsGarrison ? mobileParty.Party.Owner : mobileParty.LeaderHero, notable, -101);
-                    for (int j = num; j < num + 6; j++)
+                    int startIndex = MBRandom.RandomInt(6);
+                    int maxIndex = Campaign.Current.Models.VolunteerModel.MaximumIndexHeroCanRecruitFromHero(mobileParty.IsGarrison ? mobileParty.Party.Owner : mobileParty.LeaderHero, notable, -101);
+                    for (int j = startIndex; j < startIndex + 6; j++)
                     {
-                        int num3 = j % 6;
-                        if (num3 >= num2)
+                        int index = j % 6;
+                        if (index >= maxIndex)
                         {
                             break;
                         }
 
-                        int num4 = ((mobileParty.LeaderHero != null) ? ((int)MathF.Sqrt(mobileParty.LeaderHero.Gold / 10000f)) : 0);
-                        float num5 = MBRandom.RandomFloat;
-                        for (int i = 0; i < num4; i++)
+                        int extraRolls = ((mobileParty.LeaderHero != null) ? ((int)MathF.Sqrt(mobileParty.LeaderHero.Gold / 10000f)) : 0);
+                        float recruitRoll = MBRandom.RandomFloat;
+                        for (int i = 0; i < extraRolls; i++)
                         {
                             float randomFloat = MBRandom.RandomFloat;
-                            if (randomFloat > num5)
+                            if (randomFloat > recruitRoll)
                             {
-                                num5 = randomFloat;
+                                recruitRoll = randomFloat;
                             }
                         }
 
                         if (mobileParty.Army != null)
                         {
-                            float num6 = ((mobileParty.Army.LeaderParty == mobileParty) ? 0.5f : 0.67f);
-                            num5 = MathF.Pow(num5, num6);
+                            float exponent = ((mobileParty.Army.LeaderParty == mobileParty) ? 0.5f : 0.67f);
+                            recruitRoll = MathF.Pow(recruitRoll, exponent);
                         }
 
 
-                        float num7 = (float)mobileParty.Party.NumberOfAllMembers / (float)mobileParty.LimitedPartySize;
-                        if (num5 > num7 - 0.1f)
+                        float partyFullness = (float)mobileParty.Party.NumberOfAllMembers / mobileParty.LimitedPartySize;
+                        if (recruitRoll > partyFullness - 0.1f)
                         {
 
-                            CharacterObject characterObject3 = notable.VolunteerTypes[num3];
-                            if (characterObject3 != null && mobileParty.LeaderHero?.Gold > Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject3, mobileParty.LeaderHero, false))
+                            CharacterObject volunteer = notable.VolunteerTypes[index];
+                            if (volunteer != null && mobileParty.LeaderHero?.Gold > Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(volunteer, mobileParty.LeaderHero, false))
                             {
-                                AccessTools.Method(typeof(RecruitmentCampaignBehavior), "GetRecruitVolunteerFromIndividual", null, null).Invoke(__instance, new object[4] { mobileParty, characterObject3, notable, num3 });
+                                AccessTools.Method(typeof(RecruitmentCampaignBehavior), "GetRecruitVolunteerFromIndividual", null, null).Invoke(__instance, new object[4] { mobileParty, volunteer, notable, index });
                                 break;
                             }
                         }

@@ -24,10 +24,10 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
         static IEnumerable<PartyBase> Postfix(IEnumerable<PartyBase> values, Town __instance, MapEvent.BattleTypes battleType)
         {
-            yield return ((SettlementComponent)__instance).Settlement.Party;
-            foreach (MobileParty mobileParty in ((SettlementComponent)__instance).Settlement.Parties)
+            yield return __instance.Settlement.Party;
+            foreach (MobileParty mobileParty in __instance.Settlement.Parties)
             {
-                if (__instance != null && !(((SettlementComponent)__instance).Settlement == null) && ((SettlementComponent)__instance).Settlement.SiegeEvent != null && ((SettlementComponent)__instance).Settlement.SiegeEvent.BesiegerCamp != null && ((SettlementComponent)__instance).Settlement.SiegeEvent.BesiegerCamp.BesiegerParty != null && ((SettlementComponent)__instance).Settlement.SiegeEvent.BesiegerCamp.BesiegerParty.MapFaction != null && mobileParty != null && mobileParty.MapFaction != null && mobileParty.Party != null && mobileParty.MapFaction.IsAtWarWith(((SettlementComponent)__instance).Settlement.SiegeEvent.BesiegerCamp.BesiegerParty.MapFaction) && mobileParty.IsActive && !mobileParty.IsVillager && !mobileParty.IsCaravan && (!mobileParty.IsMilitia || (!__instance.InRebelliousState && battleType != MapEvent.BattleTypes.SallyOut)))
+                if (__instance != null && !(__instance.Settlement == null) && __instance.Settlement.SiegeEvent != null && __instance.Settlement.SiegeEvent.BesiegerCamp != null && __instance.Settlement.SiegeEvent.BesiegerCamp.BesiegerParty != null && __instance.Settlement.SiegeEvent.BesiegerCamp.BesiegerParty.MapFaction != null && mobileParty != null && mobileParty.MapFaction != null && mobileParty.Party != null && mobileParty.MapFaction.IsAtWarWith(__instance.Settlement.SiegeEvent.BesiegerCamp.BesiegerParty.MapFaction) && mobileParty.IsActive && !mobileParty.IsVillager && !mobileParty.IsCaravan && (!mobileParty.IsMilitia || (!__instance.InRebelliousState && battleType != MapEvent.BattleTypes.SallyOut)))
                 {
                     yield return mobileParty.Party;
                 }

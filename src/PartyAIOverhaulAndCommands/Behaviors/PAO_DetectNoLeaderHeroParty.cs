@@ -297,7 +297,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                 //パッチ対象クラスを取得する。.
                 Type targetClass = typeof(LordPartyComponent);
 
-                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_CreateLordPartyPatch), harmony, targetClass, "CreateLordParty", (Type[])null);
+                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_CreateLordPartyPatch), harmony, targetClass, "CreateLordParty", null);
             }
 
             private static void Postfix(MobileParty __result, string stringId, Hero hero, Vec2 position, float spawnRadius, Settlement spawnSettlement, Hero partyLeader)

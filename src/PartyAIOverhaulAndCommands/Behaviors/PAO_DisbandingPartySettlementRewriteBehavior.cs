@@ -40,7 +40,7 @@ namespace PartyAiOverhaulAndCommands.Behaviors
             //手動でパッチ解除する。
             public static void UnManualPatch(Harmony harmony)
             {
-                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_DisbandingPartySettlementRewriteAiHourlyTickPatch), harmony, typeof(CampaignEventDispatcher), "AiHourlyTick", (Type[])null);
+                HarmonyManualExtension.UnHarmonyManualPatch(typeof(PAO_DisbandingPartySettlementRewriteAiHourlyTickPatch), harmony, typeof(CampaignEventDispatcher), "AiHourlyTick", null);
             }
         
             static void Postfix(MobileParty party, PartyThinkParams partyThinkParams)
@@ -72,18 +72,15 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                 scoreTuple = new ValueTuple<AIBehaviorTuple, float>(default(AIBehaviorTuple), 0f);
 
                 //Settlement型の変数生成null.
-                Settlement setlement = null;
+                Settlement settlement = null;
 
                 //partyThinkParamsのAIBehaviorScoresを対象.
                 //タプル中のfloatのItem2でソート.
                 //オーダーで降順ソート.
                 foreach (var scoreItem in partyThinkParams.AIBehaviorScores.OrderByDescending(x => x.Item2))
                 {
-                    //scoreItemをcopyする.
-                    var item = scoreItem;
-
                     //最高スコアの行動が村への移動でない場合は終了.
-                    if (item.Item1.AiBehavior != AiBehavior.GoToSettlement || !(item.Item1.Party as Settlement).IsVillage)
+                    if (scoreItem.Item1.AiBehavior != AiBehavior.GoToSettlement || !(scoreItem.Item1.Party as Settlement).IsVillage)
                     {
                         break;
                     }
@@ -93,14 +90,14 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                     //包囲されておらず、敵対していない最寄りの城.
                     Settlement castle = SettlementHelper.FindNearestCastle(x => !x.IsUnderSiege && !FactionManager.IsAtWarAgainstFaction(party.MapFaction, x.MapFaction), party);
                     //スコアの更新.
-                    scoreTuple = item;
+                    scoreTuple = scoreItem;
                     //城と街の内パーティから近いものを取得.
-                    setlement = GetMinDistance(party, town, castle);
+                    settlement = GetMinDistance(party, town, castle);
 
                     break;
                 }
 
-                return setlement;
+                return settlement;
             }
 
             //setlementがnullでない場合にタプルのリスト生成、setlementからパーティの位置の距離二乗を取得、setlementとともに追加.
@@ -110,26 +107,26 @@ namespace PartyAiOverhaulAndCommands.Behaviors
                 //setlment型とfloat型の2のタプルのリスト.
                 List<(Settlement, float)> list = new List<(Settlement, float)>();
 
-                foreach (var setlement in settlements)
+                foreach (var settlement in settlements)
                 {
-                    if (setlement != null)
+                    if (settlement != null)
                     {
                         //パーティの位置からの直線距離二乗とともに追加.
-                        list.Add((setlement, mobileParty.Position2D.DistanceSquared(setlement.GatePosition)));
+                        list.Add((settlement, mobileParty.Position2D.DistanceSquared(settlement.GatePosition)));
                     }
                 }
 
-                (Settlement, float) posX = (null, 99999f);
+                (Settlement, float) nearest = (null, 99999f);
 
                 foreach (var item in list)
                 {
-                    if (item.Item2 < posX.Item2)
+                    if (item.Item2 < nearest.Item2)
                     {
-                        posX = item;
+                        nearest = item;
                     }
                 }
 
-                return posX.Item1;
+                return nearest.Item1;
             }
 
             static void Finalizer(Exception __exception)

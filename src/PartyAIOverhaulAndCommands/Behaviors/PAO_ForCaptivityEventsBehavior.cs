@@ -30,22 +30,22 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
         public static bool MissingNonReleaseHeroCheckCondition(Hero hero)
         {
-            List<CampaignBehaviorBase> cbtypelist = Traverse.Create(Campaign.Current.CampaignBehaviorManager).Field("_campaignBehaviors")
+            List<CampaignBehaviorBase> behaviors = Traverse.Create(Campaign.Current.CampaignBehaviorManager).Field("_campaignBehaviors")
                 .GetValue() as List<CampaignBehaviorBase>;
 
-            CampaignBehaviorBase ceObj = null;
-            foreach (var tyl in cbtypelist)
+            CampaignBehaviorBase brothelBehavior = null;
+            foreach (var behavior in behaviors)
             {
-                if (tyl.GetType().Name == "CEBrothelBehavior")
+                if (behavior.GetType().Name == "CEBrothelBehavior")
                 {
-                    ceObj = tyl;
+                    brothelBehavior = behavior;
                     break;
                 }
             }
 
-            if(ceObj != null)
+            if(brothelBehavior != null)
             {
-                var brothelList = Traverse.Create(ceObj).Field("_brothelList").GetValue();
+                var brothelList = Traverse.Create(brothelBehavior).Field("_brothelList").GetValue();
 
                 if (brothelList != null)
                 {
@@ -53,8 +53,8 @@ namespace PartyAiOverhaulAndCommands.Behaviors
 
                     if (brothel != null)
                     {
-                        var catCaptiveProstitutes = Traverse.Create(brothel).Field("CaptiveProstitutes").GetValue<List<CharacterObject>>();
-                        if (catCaptiveProstitutes.FindIndex(x => x.StringId == hero.StringId) >= 0)
+                        var captiveProstitutes = Traverse.Create(brothel).Field("CaptiveProstitutes").GetValue<List<CharacterObject>>();
+                        if (captiveProstitutes.FindIndex(x => x.StringId == hero.StringId) >= 0)
                         {
                             return true;
                         }
@@ -67,10 +67,10 @@ namespace PartyAiOverhaulAndCommands.Behaviors
         private static object BrothelFind(object brothelList, Settlement currentSettlement)
         {
             Array items = Traverse.Create(brothelList).Field("_items").GetValue() as Array;
-            int orgcount = Traverse.Create(brothelList).Property("Count").GetValue<int>();
-            for (int i = 0; i < orgcount; i++)
+            int count = Traverse.Create(brothelList).Property("Count").GetValue<int>();
+            for (int i = 0; i < count; i++)
             {
-                var item = items.GetValue(i) as object;
+                var item = items.GetValue(i);
 
                 if (Traverse.Create(item).Field("Settlement").GetValue<Settlement>() != null && currentSettlement != null)
                 {
