@@ -43,7 +43,7 @@ namespace PartyAIOverhaulCommands.Tests
         private bool Reassembled() => InformationManager.Messages.Any(m => m.Information == "Main Hero : reassemble an army");
 
         [Fact]
-        public void J9_ArmyDispersedForCohesionReformsNextHour()
+        public void ArmyDispersedForCohesionReformsNextHour()
         {
             Army(war: true).DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.CohesionDepleted);
             Assert.Null(_a.Army);
@@ -59,7 +59,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J11_RightClickInArmyScreenStartsEncounter()
+        public void RightClickInArmyScreenStartsEncounter()
         {
             _w.Start();
             MobileParty party = _w.Party(_w.Lord("Aldric"), new Vec2(1, 0), 20);
@@ -77,7 +77,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J9_ObjectiveFinishedOrPeaceReformsNothing()
+        public void ObjectiveFinishedOrPeaceReformsNothing()
         {
             Army().DisbandArmy(TaleWorlds.CampaignSystem.Army.ArmyDispersionReason.ObjectiveFinished);
             _w.Campaign.RunHours(1);
@@ -93,7 +93,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J9_PartiesRemovedInArmyScreenOrMenuOverlayAreStruckOff()
+        public void PartiesRemovedInArmyScreenOrMenuOverlayAreStruckOff()
         {
             Army army = Army();
             MobileParty c = _w.Party(_w.Lord("Cuthred"), new Vec2(3, 0), 20);
@@ -121,7 +121,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J9_MercenaryClanReformsThroughTheModsCreateArmy()
+        public void MercenaryClanReformsThroughTheModsCreateArmy()
         {
             Army created = null;
             _w.PlayerClan.IsUnderMercenaryService = true;
@@ -145,7 +145,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J9_CreatePlayerArmyAndMapBarForAKingdomlessClan()
+        public void CreatePlayerArmyAndMapBarForAKingdomlessClan()
         {
             _w.PlayerClan.Kingdom = null;
             _w.Start();
@@ -161,7 +161,7 @@ namespace PartyAIOverhaulCommands.Tests
         }
 
         [Fact]
-        public void J11_TelepathyConversationEncounterOrBusyThroughOverlayAndMapBar()
+        public void TelepathyConversationEncounterOrBusyThroughOverlayAndMapBar()
         {
             _w.Start();
             Hero lord = _w.Lord("Aldric");

@@ -31,7 +31,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J8_NoGarrisonPartyKeepsPlayerClanRosters()
+    public void NoGarrisonPartyKeepsPlayerClanRosters()
     {
         Config.Value.NoGarrisonParty = true;
         _w.Town.Town.GarrisonParty = Plain(_w.PlayerClan);
@@ -40,7 +40,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J8_GarrisonExchangeForOtherClanOrWithoutConfig()
+    public void GarrisonExchangeForOtherClanOrWithoutConfig()
     {
         var castle = new Settlement("castle", "Castle", Settlement.Kind.Castle, _w.EnemyClan, default);
         castle.Town.GarrisonParty = Plain(_w.EnemyClan);
@@ -53,7 +53,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J15_ListedHeroReleasedBeforeEarlierListener()
+    public void ListedHeroReleasedBeforeEarlierListener()
     {
         Hero prisoner = _w.Lord("Caradog", _w.EnemyClan);
         bool? seenAsPrisoner = null;
@@ -67,7 +67,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J15_UnlistedOrLeaderlessCaptureKeepsPrisoner()
+    public void UnlistedOrLeaderlessCaptureKeepsPrisoner()
     {
         Hero prisoner = _w.Lord("Caradog", _w.EnemyClan);
         _w.Start();
@@ -90,14 +90,14 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_SurrenderOfferedWhenSacrificeExceedsRegulars()
+    public void SurrenderOfferedWhenSacrificeExceedsRegulars()
     {
         _w.Start();
         Assert.True(Surrender(60));
     }
 
     [Fact]
-    public void J18_SurrenderBranches()
+    public void SurrenderBranches()
     {
         _w.Start();
         Assert.False(Surrender(30)); // 7 <= 10 regulars: the game's own answer
@@ -115,7 +115,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_TownDefendersAtWarWithBesieger()
+    public void TownDefendersAtWarWithBesieger()
     {
         MobileParty lord = _w.Party(_w.Lord("Beren"), default, 10, _w.Town);
         _w.Party(_w.Lord("Guest", Neutral), default, 10, _w.Town);
@@ -124,7 +124,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_TownDefenderBranches()
+    public void TownDefenderBranches()
     {
         Besiege();
         foreach (Action<MobileParty> kind in new Action<MobileParty>[] { p => p.IsVillager = true, p => p.IsCaravan = true, p => p.IsActive = false })
@@ -141,7 +141,7 @@ public class GameFixTests
     Settlement Place(Settlement.Kind kind, Clan clan, float x) => new Settlement("s" + x, "S" + x, kind, clan, new Vec2(x, 0));
 
     [Fact]
-    public void J18_VillageWithoutTradeBoundGetsNearbyNeutralTown()
+    public void VillageWithoutTradeBoundGetsNearbyNeutralTown()
     {
         Settlement neutral = Place(Settlement.Kind.Town, Neutral, 250);
         Settlement village = Place(Settlement.Kind.Village, _w.PlayerClan, 200);
@@ -150,7 +150,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_TradeBoundFallsBackToFirstSettlement()
+    public void TradeBoundFallsBackToFirstSettlement()
     {
         FactionManager.DeclareWar(_w.Kingdom, _w.EnemyKingdom);
         Place(Settlement.Kind.Town, _w.EnemyClan, -250);
@@ -178,7 +178,7 @@ public class GameFixTests
     Hero Companion(Clan clan) => new Hero("ira", "Ira", clan, false) { CompanionOf = _w.PlayerClan, HasMet = true };
 
     [Fact]
-    public void J18_CompanionThanksAfterWonBattleWithAlly()
+    public void CompanionThanksAfterWonBattleWithAlly()
     {
         _w.Start();
         Assert.Equal(new[] { true }, AllyThanks(Companion(_w.PlayerClan)));
@@ -186,7 +186,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_NoThanksFromAtWarOrNonCompanionHero()
+    public void NoThanksFromAtWarOrNonCompanionHero()
     {
         FactionManager.DeclareWar(_w.Kingdom, _w.EnemyKingdom);
         _w.Start();
@@ -208,7 +208,7 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_UnlimitedWageFixRecruitsAtLimit()
+    public void UnlimitedWageFixRecruitsAtLimit()
     {
         Config.Value.PartyUnlimitedWageFix = true;
         Assert.Equal((3, 970, true), Recruit());
@@ -222,5 +222,5 @@ public class GameFixTests
     }
 
     [Fact]
-    public void J18_NoRecruitAtLimitWithoutFix() => Assert.Equal((2, 1000, false), Recruit());
+    public void NoRecruitAtLimitWithoutFix() => Assert.Equal((2, 1000, false), Recruit());
 }
